@@ -1,0 +1,8 @@
+namespace AutoLoader
+{
+    public enum ALSecurityRole
+    {
+        ALSecurityRoleServer,
+        ALSecurityRoleClient
+    }
+}

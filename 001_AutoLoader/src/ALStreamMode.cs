@@ -1,0 +1,8 @@
+namespace AutoLoader
+{
+    public enum ALStreamMode
+    {
+        ALStreamModeIndirect,
+        ALStreamModeDirect
+    }
+}
