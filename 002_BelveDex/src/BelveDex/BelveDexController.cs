@@ -87,6 +87,11 @@ namespace BelveDex
 
         public static readonly List<Bonjour> sBonjours = new List<Bonjour>();
 
+        public Bonjour(string serviceType)
+        {
+            _serviceType = (sbyte*)Marshal.StringToHGlobalAnsi(serviceType).ToPointer();
+        }
+
         private void free_unmanaged_memory_strings()
         {
             // Released with FreeHGlobal, so this string must come from an HGlobal allocation.

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using DrasaZa;
+using TelneRio = SMUtilities.SMLogging;
+using Mono.Unix.Native;
 
 namespace DorteTix
 {
@@ -119,6 +120,57 @@ namespace BelveDex
         private void free_unmanaged_memory_strings()
         {
             if (_txtRecord != null) { NativeMethods.Free(_txtRecord); _txtRecord = null; }
+        }
+
+        // Kept in a field: the native side calls it for as long as a registration lives.
+        private NativeMethods.DNSServiceRegisterReply _registerReply;
+        private bool _registerReplied;
+        private int _registerError;
+        private string _registeredName, _registeredDomain;
+
+        /// <summary>
+        /// Registers name with this object's type and TXT record on port, and waits for the daemon's
+        /// reply: ServicePublished on success, ServicePublishFailed on any error.
+        /// </summary>
+        public void Publish(string name, int port)
+        {
+            // Calloc, as Service releases both blocks with NativeMethods.Free.
+            _DNSServiceRef_t** sdRef = (_DNSServiceRef_t**)NativeMethods.Calloc((UIntPtr)1u, (UIntPtr)(uint)sizeof(_DNSServiceRef_t*));
+            _DNSRecordRef_t** rdRef = (_DNSRecordRef_t**)NativeMethods.Calloc((UIntPtr)1u, (UIntPtr)(uint)sizeof(_DNSRecordRef_t*));
+            if (_registerReply == null) _registerReply = RegisterReply;
+            _registerReplied = false;
+            ushort networkPort = (ushort)System.Net.IPAddress.HostToNetworkOrder((short)port);
+            int err = NativeMethods.DNSServiceRegister(sdRef, 0, 0, name, _serviceType, null, null, networkPort, (ushort)_txtRecordLength, _txtRecord, _registerReply, null);
+            // Avahi's DNSServiceProcessResult blocks its own worker unless the socket is readable first.
+            Pollfd[] ready = { new Pollfd { fd = err == 0 ? NativeMethods.DNSServiceRefSockFD(*sdRef) : -1, events = PollEvents.POLLIN } };
+            while (err == 0 && !_registerReplied)
+            {
+                if (Syscall.poll(ready, 1, -1) < 0) continue;
+                err = NativeMethods.DNSServiceProcessResult(*sdRef);
+            }
+            if (err == 0) err = _registerError;
+            if (err != 0)
+            {
+                TelneRio.Log("BelveDex: publishing {0} failed: {1}", name, err);
+                if (*sdRef != null) NativeMethods.DNSServiceRefDeallocate(*sdRef);
+                NativeMethods.Free(sdRef);
+                NativeMethods.Free(rdRef);
+                raise_ServicePublishFailed(new string(_serviceType));
+                return;
+            }
+            AddPublishedService(sdRef, rdRef, _registeredName, _registeredDomain);
+            raise_ServicePublished(_publishedServices[_publishedServices.Count - 1]);
+        }
+
+        private void RegisterReply(_DNSServiceRef_t* sdRef, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context)
+        {
+            _registerError = errorCode;
+            if (errorCode == 0)
+            {
+                _registeredName = new string(name);
+                _registeredDomain = new string(domain);
+            }
+            _registerReplied = true;
         }
 
         public bool UpdateTXTRecord(Dictionary<string, object> txtRecordDictionary)
