@@ -14,11 +14,17 @@ fi
 # picks up the avahi policy when the bus was started before avahi was installed
 dbus-send --system --type=method_call --dest=org.freedesktop.DBus / org.freedesktop.DBus.ReloadConfig
 
-if ! avahi-daemon --check 2>/dev/null; then
+avahi_answers() {
+    dbus-send --system --print-reply --dest=org.freedesktop.Avahi / org.freedesktop.Avahi.Server.GetVersionString >/dev/null 2>&1
+}
+if ! avahi_answers; then
+    # a daemon that lost its bus, or a pid file left from an earlier boot, keeps a new one from starting
+    pkill -x avahi-daemon && sleep 1 || true
+    rm -f /run/avahi-daemon/pid
     unshare --net sh -c "ip link set lo up && ip link set lo multicast on && exec avahi-daemon --daemonize -f '$here/avahi-daemon.conf'"
 fi
 for _ in $(seq 50); do
-    dbus-send --system --print-reply --dest=org.freedesktop.Avahi / org.freedesktop.Avahi.Server.GetVersionString >/dev/null 2>&1 && exit 0
+    avahi_answers && exit 0
     sleep 0.2
 done
 echo "avahi-daemon did not come up on D-Bus" >&2
