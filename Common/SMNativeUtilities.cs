@@ -1,7 +1,16 @@
+using System;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using Mono.Security.X509;
 
 namespace SMNativeUtils
 {
+    public class SMCertificateData
+    {
+        public byte[] X509Bytes;
+        public RSAParameters KeyParams;
+    }
+
     public static class SMNativeUtilities
     {
         /// <summary>
@@ -10,6 +19,31 @@ namespace SMNativeUtils
         public static int GetLastError()
         {
             return Marshal.GetLastWin32Error();
+        }
+
+        /// <summary>
+        /// A fresh self-signed certificate (DER) with its RSA key, private part included.
+        /// </summary>
+        public static SMCertificateData GeneratedCertificate()
+        {
+            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048))
+            {
+                byte[] serial = Guid.NewGuid().ToByteArray();
+                serial[0] &= 0x7f;
+
+                X509CertificateBuilder builder = new X509CertificateBuilder(3);
+                builder.SerialNumber = serial;
+                builder.IssuerName = builder.SubjectName = string.Format("CN={0}", Environment.MachineName);
+                builder.NotBefore = DateTime.UtcNow.AddDays(-1);
+                builder.NotAfter = DateTime.UtcNow.AddYears(10);
+                builder.SubjectPublicKey = key;
+                builder.Hash = "SHA256";
+
+                SMCertificateData data = new SMCertificateData();
+                data.X509Bytes = builder.Sign(key);
+                data.KeyParams = key.ExportParameters(true);
+                return data;
+            }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Tests
         /// The resolved entries ('=' lines) that avahi-browse -rtp lists for type and name, asked
         /// again until they show what is expected: the daemon's cache takes a moment to follow.
         /// </summary>
-        private static string[] Browse(string type, string name, Func<string[], bool> expected)
+        internal static string[] Browse(string type, string name, Func<string[], bool> expected)
         {
             string[] lines = null;
             for (int attempt = 0; attempt < 20 && (lines == null || !expected(lines)); attempt++)

@@ -198,8 +198,7 @@ namespace AutoLoader
 				CspParameters cspParams = new CspParameters (12, "Microsoft RSA SChannel Cryptographic Provider", "SystemMigrationWin");
 				RSACryptoServiceProvider rsaKey = new RSACryptoServiceProvider (cspParams);
 				rsaKey.ImportParameters (certData.KeyParams);
-				cert.PrivateKey = rsaKey;
-				sSessionCert = cert;
+				sSessionCert = cert.CopyWithPrivateKey (rsaKey);
 			}
 			
 			return sSessionCert;

@@ -236,6 +236,19 @@ namespace AutoLoader
                 aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(aLMuxedChunkHeader));
                 aLStream._AddRawBytesWritten((ulong)Marshal.SizeOf(aLMuxedChunkHeader) + aLMuxedChunkHeader.chunkSize);
             }
+            bool closedLocally;
+            lock (_downStreamsByID)
+            {
+                closedLocally = _downStreamsByID.ContainsKey(streamID);
+            }
+            lock (_upStreamsByID)
+            {
+                closedLocally |= _upStreamsByID.ContainsKey(streamID);
+            }
+            if (closedLocally && !_interrupted)
+            {
+                _ServiceDownstream(aLStream, 0);
+            }
             SMLogging.LogV("Service thread for {0} is exiting...", streamID);
         }
 
@@ -386,6 +399,7 @@ namespace AutoLoader
                 aLStream = new ALStream((uint)num, name);
                 _downStreamsByID[(uint)num] = aLStream;
             }
+            _BeginServicingIncomingStream(aLStream);
             return aLStream;
         }
 
@@ -458,8 +472,6 @@ namespace AutoLoader
                 }
                 ALStreamMuxerStreamClosingEvent?.Invoke(this, aLStream);
                 SMLogging.LogV("^^^ X [{0},{1}] {2} stream closing", header.streamID, flag ? "d" : "i", isDownward ? "outgoing" : "incoming");
-                aLStream._UpStream.Close();
-                aLStream._DownStream.Close();
                 lock (_upStreamsByID)
                 {
                     if (_upStreamsByID.ContainsKey(streamID))
@@ -474,6 +486,8 @@ namespace AutoLoader
                         _downStreamsByID.Remove(streamID);
                     }
                 }
+                aLStream._UpStream.Close();
+                aLStream._DownStream.Close();
                 aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(header));
                 return;
             }
@@ -528,13 +542,15 @@ namespace AutoLoader
                 var aLMuxedChunkHeader2 = default(ALMuxedChunkHeader);
                 aLMuxedChunkHeader2.streamID = streamID;
                 aLMuxedChunkHeader2.command = ALStreamCommands.ALStreamRemoteClose;
-                var bytes = _MuxHeaderToByteArray(aLMuxedChunkHeader2);
-                if (!_WriteToUnderlyingMedium(bytes))
+                _underlyingMediumLock.WaitOne();
+                if (!WriteChunkHeader(aLMuxedChunkHeader2))
                 {
                     SMLogging.Log("VVV X [{0},{1}] failed to close stream", streamID, flag ? "d" : "i");
                     _SelfDestruct();
+                    _underlyingMediumLock.Set();
                     return;
                 }
+                _underlyingMediumLock.Set();
                 lock (_downStreamsByID)
                 {
                     _downStreamsByID.Remove(streamID);
