@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using AutoLoader;
+using GalteLor;
 
 namespace Example
 {
@@ -11,7 +13,9 @@ namespace Example
         {
             if (args.Length == 2 && args[0] == "serve")
                 return Serve(args[1]);
-            Console.Error.WriteLine("usage: Example serve TYPE");
+            if (args.Length == 2 && args[0] == "read")
+                return Read(args[1]);
+            Console.Error.WriteLine("usage: Example serve TYPE | read STORE.xml");
             return 2;
         }
 
@@ -69,6 +73,41 @@ namespace Example
             byte[] length = stream.ReadDataOfLength(4);
             byte[] bytes = length == null ? null : stream.ReadDataOfLength(BitConverter.ToInt32(length, 0));
             return bytes == null ? null : Encoding.UTF8.GetString(bytes);
+        }
+    
+        // read STORE.xml: the store's folder tree, then each calendar event
+        static unsafe int Read(string path)
+        {
+            IMsgStore* store;
+            if (MAPI.OpenStoreFile(path, &store) < 0)
+                return 1;
+            using (MapiContainer root = new MapiContainer((IUnknown*)store, MapiRootObjectType.MsgStore, null))
+            {
+                store->Release();
+                List<string> events = new List<string>();
+                PrintTree(root, 0, events);
+                Console.WriteLine();
+                Console.WriteLine("Calendar events:");
+                events.ForEach(e => Console.WriteLine(e));
+            }
+            return 0;
+        }
+
+        static void PrintTree(MapiContainer folder, int depth, List<string> events)
+        {
+            List<MapiContainer> subfolders = folder.GetSubContainers();
+            List<MapiRow> rows = folder.GetRows();
+            Console.WriteLine("{0}{1} ({2} items)", new string(' ', depth * 2), folder.GetContainerName(), rows.Count);
+            foreach (MapiRow row in rows)
+            {
+                MapiProperty messageClass = row.PropertyForKey(0x001A001F);
+                using (MapiEventRow item = new MapiEventRow())
+                {
+                    if (messageClass != null && messageClass.AsString() == "IPM.Appointment" && item.InitWithRow(folder, row))
+                        events.Add(item.ToString());
+                }
+            }
+            subfolders.ForEach(f => PrintTree(f, depth + 1, events));
         }
     }
 }

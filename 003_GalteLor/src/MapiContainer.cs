@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using SMUtilities;
+using Logging = SMUtilities.SMLogging;
 namespace GalteLor
 {
 	public partial class MapiContainer : MapiRow
@@ -358,7 +359,7 @@ namespace GalteLor
 				}
 				catch ( Exception e )
 				{
-					SMUtilities.Logging.Log( "Exception in EntryIdsEqual: {0}", e );
+					Logging.Log( "Exception in EntryIdsEqual: {0}", e );
 					return ( false );
 				}
 			}

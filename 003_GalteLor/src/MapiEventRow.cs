@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using SMUtilities;
+using Logging = SMUtilities.SMLogging;
+using NativeMethods = SMNativeUtils.SMNativeUtilities;
 
 namespace GalteLor
 {
@@ -41,7 +43,7 @@ namespace GalteLor
 		private static unsafe _TimeZoneStruct_s* sMapiEventRowSharedTimeZone;
 
 		public unsafe MapiEventRow()
-			: base(0, default(MapiRootObjectType), 0)
+			: base(null, default(MapiRootObjectType), null)
 		{
 		}
 
