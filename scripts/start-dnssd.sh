@@ -28,4 +28,5 @@ for _ in $(seq 50); do
     sleep 0.2
 done
 echo "avahi-daemon did not come up on D-Bus" >&2
+pgrep -a avahi-daemon >&2
 exit 1

@@ -236,6 +236,8 @@ namespace AutoLoader
                 aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(aLMuxedChunkHeader));
                 aLStream._AddRawBytesWritten((ulong)Marshal.SizeOf(aLMuxedChunkHeader) + aLMuxedChunkHeader.chunkSize);
             }
+            // the caller closed the stream and what it wrote has gone out: tell the peer, unless the
+            // close came from the peer (the stream has left the tables) or the muxer is gone
             bool closedLocally;
             lock (_downStreamsByID)
             {
@@ -486,6 +488,7 @@ namespace AutoLoader
                         _downStreamsByID.Remove(streamID);
                     }
                 }
+                // closed only after leaving the tables, so the stream's service thread sends no close back
                 aLStream._UpStream.Close();
                 aLStream._DownStream.Close();
                 aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(header));

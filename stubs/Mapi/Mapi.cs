@@ -178,7 +178,7 @@ namespace GalteLor
 	}
 
 	/// <summary>
-	/// A store, folder, message or recipient of the in-memory store, with its properties.
+	/// A store, folder, message, recipient or attachment of the in-memory store, with its properties.
 	/// </summary>
 	internal sealed class MapiNode
 	{
@@ -190,6 +190,7 @@ namespace GalteLor
 		internal readonly List<MapiNode> folders = new List<MapiNode>();
 		internal readonly List<MapiNode> messages = new List<MapiNode>();
 		internal readonly List<MapiNode> recipients = new List<MapiNode>();
+		internal readonly List<MapiNode> attachments = new List<MapiNode>();
 
 		/// <summary>
 		/// All properties without a tag array; with one, each asked for, or an error value
@@ -245,16 +246,17 @@ namespace GalteLor
 		private const uint PR_ENTRYID = 0x0FFF0102, PR_DISPLAY_NAME_W = 0x3001001F;
 
 		// MAPI's object types of the store file's elements
-		private static readonly Dictionary<string, uint> sObjectTypes = new Dictionary<string, uint> { { "store", 1 }, { "folder", 3 }, { "message", 5 }, { "recipient", 6 } };
+		private static readonly Dictionary<string, uint> sObjectTypes = new Dictionary<string, uint> { { "store", 1 }, { "folder", 3 }, { "message", 5 }, { "recipient", 6 }, { "attachment", 7 } };
 
 		// each buffer handed out, with the blocks (strings, binary data) that hang from it
 		private static readonly Dictionary<IntPtr, List<IntPtr>> sBuffers = new Dictionary<IntPtr, List<IntPtr>>();
 
 		/// <summary>
 		/// Loads a store from an XML file: &lt;store&gt; with &lt;folder&gt;s, which hold folders
-		/// and &lt;message&gt;s, which hold &lt;recipient&gt;s; each element's properties are
-		/// &lt;prop tag="0x..."&gt;value&lt;/prop&gt;, a name attribute is its display name, and
-		/// an entryid attribute (hex) its entry id, else one is made.
+		/// and &lt;message&gt;s, which hold &lt;recipient&gt;s and &lt;attachment&gt;s; each
+		/// element's properties are &lt;prop tag="0x..."&gt;value&lt;/prop&gt; (an attachment's
+		/// data is its PR_ATTACH_DATA_BIN, 0x37010102, in hex), a name attribute is its display name,
+		/// and an entryid attribute (hex) its entry id, else one is made.
 		/// </summary>
 		public static int OpenStoreFile( string path, IMsgStore** lppMDB )
 		{
@@ -290,14 +292,14 @@ namespace GalteLor
 				uint tag = (uint)Number( prop.Attribute( "tag" ).Value );
 				node.props.Add( new KeyValuePair<uint, object>( tag, Value( tag, prop.Value ) ) );
 			}
-			if ( node.objType != 6 )
+			if ( node.objType < 6 )
 				AddEntryId( node, (string)element.Attribute( "entryid" ) );
 
 			MapiNode parent = node.rootFolder ?? node;
 			foreach ( XElement child in element.Elements().Where( e => e.Name.LocalName != "prop" ) )
 			{
 				MapiNode loaded = Load( child, node.store );
-				( loaded.objType == 3 ? parent.folders : loaded.objType == 5 ? parent.messages : parent.recipients ).Add( loaded );
+				( loaded.objType == 3 ? parent.folders : loaded.objType == 5 ? parent.messages : loaded.objType == 6 ? parent.recipients : parent.attachments ).Add( loaded );
 			}
 			return node;
 		}
