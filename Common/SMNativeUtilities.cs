@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Mono.Security.X509;
@@ -26,7 +27,17 @@ namespace SMNativeUtils
         /// </summary>
         public static SMCertificateData GeneratedCertificate()
         {
-            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048))
+            // Mono's TLS takes the key through a PKCS#12 export, which loses a key whose private
+            // parameters begin with a zero byte (the handshake then fails): such a key is made again
+            RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
+            RSAParameters keyParams = key.ExportParameters(true);
+            while (new[] { keyParams.D, keyParams.P, keyParams.Q, keyParams.DP, keyParams.DQ, keyParams.InverseQ }.Any(p => p[0] == 0))
+            {
+                key.Dispose();
+                key = new RSACryptoServiceProvider(2048);
+                keyParams = key.ExportParameters(true);
+            }
+            using (key)
             {
                 byte[] serial = Guid.NewGuid().ToByteArray();
                 serial[0] &= 0x7f;
@@ -41,7 +52,7 @@ namespace SMNativeUtils
 
                 SMCertificateData data = new SMCertificateData();
                 data.X509Bytes = builder.Sign(key);
-                data.KeyParams = key.ExportParameters(true);
+                data.KeyParams = keyParams;
                 return data;
             }
         }
