@@ -6,7 +6,6 @@ namespace GalteLor
 	public partial class MapiContainer
 	{
 		private const uint BOOKMARK_BEGINNING = 0;
-		private const int ROWS_PER_QUERY = 50;
 
 		/// <summary>
 		/// Loads the name, the subfolders (opened from the hierarchy table, each with its row) and
@@ -72,39 +71,29 @@ namespace GalteLor
 			this.msgContentsTable = contents;
 
 			this.subcontainers = new List<MapiContainer>();
-			while ( true )
+			bool listed = ForEachRow( hierarchy, row =>
 			{
-				_SRowSet* rowSet;
-				if ( hierarchy->QueryRows( ROWS_PER_QUERY, 0, &rowSet ) < 0 )
+				MapiProperty entryId = new MapiRow( null, this.childRootType, row ).PropertyForKey( PR_ENTRYID );
+				if ( entryId == null )
 				{
-					return ( false );
+					return;
 				}
-				uint rowCount = rowSet->cRows;
-				for ( uint i = 0; i < rowCount; ++i )
+				byte[] id = (byte[])entryId.GetValue();
+				uint subType;
+				IUnknown* sub;
+				fixed ( byte* lpb = id )
 				{
-					_SRow* row = &( &rowSet->aRow )[ i ];
-					MapiProperty entryId = new MapiRow( null, this.childRootType, row ).PropertyForKey( PR_ENTRYID );
-					if ( entryId == null )
+					if ( folder->OpenEntry( (uint)id.Length, lpb, null, 0, &subType, &sub ) < 0 )
 					{
-						continue;
+						return;
 					}
-					byte[] id = (byte[])entryId.GetValue();
-					IUnknown* sub;
-					fixed ( byte* lpb = id )
-					{
-						if ( folder->OpenEntry( (uint)id.Length, lpb, null, 0, &objType, &sub ) < 0 )
-						{
-							continue;
-						}
-					}
-					this.subcontainers.Add( new MapiContainer( sub, MapiRootObjectType.Folder, row ) );
-					sub->Release();
 				}
-				MAPI.FreeProws( rowSet );
-				if ( rowCount == 0 )
-				{
-					break;
-				}
+				this.subcontainers.Add( new MapiContainer( sub, MapiRootObjectType.Folder, row ) );
+				sub->Release();
+			} );
+			if ( !listed )
+			{
+				return ( false );
 			}
 
 			this.isLoaded = true;
@@ -122,24 +111,7 @@ namespace GalteLor
 			{
 				return ( false );
 			}
-			while ( true )
-			{
-				_SRowSet* rowSet;
-				if ( this.msgContentsTable->QueryRows( ROWS_PER_QUERY, 0, &rowSet ) < 0 )
-				{
-					return ( false );
-				}
-				uint rowCount = rowSet->cRows;
-				for ( uint i = 0; i < rowCount; ++i )
-				{
-					this.rows.Add( new MapiRow( root, rootType, &( &rowSet->aRow )[ i ] ) );
-				}
-				MAPI.FreeProws( rowSet );
-				if ( rowCount == 0 )
-				{
-					return ( true );
-				}
-			}
+			return ( ForEachRow( this.msgContentsTable, row => this.rows.Add( new MapiRow( root, rootType, row ) ) ) );
 		}
 
 		/// <summary>

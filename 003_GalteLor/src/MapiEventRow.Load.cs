@@ -220,30 +220,16 @@ namespace GalteLor
 			{
 				return false;
 			}
-			while ( true )
+			bool listed = ForEachRow( table, row =>
 			{
-				_SRowSet* rowSet;
-				if ( table->QueryRows( 50, 0, &rowSet ) < 0 )
+				EventAttendee attendee = RowToAttendee( new MapiRow( null, MapiRootObjectType.Message, row ) );
+				if ( attendee != null )
 				{
-					table->Release();
-					return false;
+					attendees.Add( attendee );
 				}
-				uint rowCount = rowSet->cRows;
-				for ( uint i = 0; i < rowCount; ++i )
-				{
-					EventAttendee attendee = RowToAttendee( new MapiRow( null, MapiRootObjectType.Message, &( &rowSet->aRow )[ i ] ) );
-					if ( attendee != null )
-					{
-						attendees.Add( attendee );
-					}
-				}
-				MAPI.FreeProws( rowSet );
-				if ( rowCount == 0 )
-				{
-					table->Release();
-					return true;
-				}
-			}
+			} );
+			table->Release();
+			return listed;
 		}
 
 		[return: MarshalAs( UnmanagedType.U1 )]

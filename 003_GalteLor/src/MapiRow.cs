@@ -14,6 +14,8 @@ namespace GalteLor
 		Message = 5
 	}
 
+	public unsafe delegate void MapiRowHandler( _SRow* row );
+
 	/// <summary>
 	/// One row of a MAPI table: its property values, copied, keyed by full property tag, and the
 	/// object it belongs to (held with a reference of its own).
@@ -58,6 +60,32 @@ namespace GalteLor
 
 		[return: MarshalAs( UnmanagedType.U1 )]
 		public virtual bool IsContainer() => ( false );
+
+		/// <summary>
+		/// Hands each row of the table, from where it stands, to handle; false when a query fails.
+		/// </summary>
+		[return: MarshalAs( UnmanagedType.U1 )]
+		protected static unsafe bool ForEachRow( IMAPITable* table, MapiRowHandler handle )
+		{
+			while ( true )
+			{
+				_SRowSet* rowSet;
+				if ( table->QueryRows( 50, 0, &rowSet ) < 0 )
+				{
+					return ( false );
+				}
+				uint rowCount = rowSet->cRows;
+				for ( uint i = 0; i < rowCount; ++i )
+				{
+					handle( &( &rowSet->aRow )[ i ] );
+				}
+				MAPI.FreeProws( rowSet );
+				if ( rowCount == 0 )
+				{
+					return ( true );
+				}
+			}
+		}
 
 		public void Dispose()
 		{

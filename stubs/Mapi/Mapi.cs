@@ -306,7 +306,7 @@ namespace GalteLor
 
 		private static void AddEntryId( MapiNode node, string hex )
 		{
-			byte[] id = ( hex != null ) ? Enumerable.Range( 0, hex.Length / 2 ).Select( i => Convert.ToByte( hex.Substring( i * 2, 2 ), 16 ) ).ToArray() : Guid.NewGuid().ToByteArray();
+			byte[] id = ( hex != null ) ? (byte[])Value( PR_ENTRYID, hex ) : Guid.NewGuid().ToByteArray();
 			node.props.Add( new KeyValuePair<uint, object>( PR_ENTRYID, id ) );
 			fixed ( byte* p = id )
 				node.store.byEntryId[ Hex( p, (uint)id.Length ) ] = node;

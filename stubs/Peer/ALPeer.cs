@@ -68,7 +68,7 @@ namespace Peer
 
         readonly X509Certificate2 _certificate;
         TcpClient _control;
-        NetworkStream _controlStream;
+        ALStream _controlStream;
         readonly object _controlWriteLock = new object();
         readonly List<KeyValuePair<int, byte[]>> _received = new List<KeyValuePair<int, byte[]>>();
         TcpClient _payload;
@@ -97,7 +97,8 @@ namespace Peer
             if (!ssl.InitializeSecurityOnStream(_control.GetStream(), ALSecurityRole.ALSecurityRoleClient))
                 return false;
             SessionCertificate = ssl.RemoteCertificate;
-            _controlStream = _control.GetStream();
+            // the control channel, as ALConnection runs it: a direct stream on the plain connection
+            _controlStream = new ALStream(0, "Peer control stream", _control.GetStream());
             new Thread(_ReadControl) { IsBackground = true }.Start();
             lock (_received)
                 return _received.Count > 0 || Monitor.Wait(_received, 10000);
@@ -109,16 +110,8 @@ namespace Peer
             BitConverter.GetBytes((uint)command).CopyTo(packet, 0);
             BitConverter.GetBytes((uint)(packet.Length - 8)).CopyTo(packet, 4);
             payload?.CopyTo(packet, 8);
-            try
-            {
-                lock (_controlWriteLock)
-                    _controlStream.Write(packet, 0, packet.Length);
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            lock (_controlWriteLock)
+                return _controlStream.WriteData(ref packet, 0, packet.Length, false);
         }
 
         public void StartPinging()
@@ -128,11 +121,11 @@ namespace Peer
 
         void _ReadControl()
         {
-            byte[] header = new byte[8];
-            while (_ReadFully(header))
+            byte[] header;
+            while ((header = _controlStream.ReadDataOfLength(8)) != null)
             {
-                byte[] payload = new byte[BitConverter.ToUInt32(header, 4)];
-                if (!_ReadFully(payload))
+                byte[] payload = _controlStream.ReadDataOfLength((int)BitConverter.ToUInt32(header, 4));
+                if (payload == null)
                     break;
                 lock (_received)
                 {
@@ -144,21 +137,6 @@ namespace Peer
             {
                 _received.Add(new KeyValuePair<int, byte[]>(-1, null));
                 Monitor.PulseAll(_received);
-            }
-        }
-
-        bool _ReadFully(byte[] bytes)
-        {
-            try
-            {
-                for (int done = 0, n; done < bytes.Length; done += n)
-                    if ((n = _controlStream.Read(bytes, done, bytes.Length - done)) <= 0)
-                        return false;
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
             }
         }
 
