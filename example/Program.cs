@@ -75,7 +75,7 @@ namespace Example
             return bytes == null ? null : Encoding.UTF8.GetString(bytes);
         }
     
-        // read STORE.xml: the store's folder tree, then each calendar event
+        // read STORE.xml: the store's folder tree, then each email and each calendar event
         static unsafe int Read(string path)
         {
             IMsgStore* store;
@@ -84,16 +84,19 @@ namespace Example
             using (MapiContainer root = new MapiContainer((IUnknown*)store, MapiRootObjectType.MsgStore, null))
             {
                 store->Release();
+                List<string> emails = new List<string>();
                 List<string> events = new List<string>();
-                PrintTree(root, 0, events);
+                PrintTree(root, 0, emails, events);
                 Console.WriteLine();
+                Console.WriteLine("Emails:");
+                emails.ForEach(e => Console.WriteLine(e));
                 Console.WriteLine("Calendar events:");
                 events.ForEach(e => Console.WriteLine(e));
             }
             return 0;
         }
 
-        static void PrintTree(MapiContainer folder, int depth, List<string> events)
+        static void PrintTree(MapiContainer folder, int depth, List<string> emails, List<string> events)
         {
             List<MapiContainer> subfolders = folder.GetSubContainers();
             List<MapiRow> rows = folder.GetRows();
@@ -106,8 +109,14 @@ namespace Example
                     if (messageClass != null && messageClass.AsString() == "IPM.Appointment" && item.InitWithRow(folder, row))
                         events.Add(item.ToString());
                 }
+                using (MapiEmailRow email = new MapiEmailRow())
+                {
+                    if (messageClass != null && messageClass.AsString() == "IPM.Note" && email.Init(folder, row))
+                        emails.Add(string.Format("From: {0}\nTo: {1}\nCc: {2}\nSubject: {3}\nDate: {4}\nEML length: {5} bytes\n",
+                            email.GetFromField(), email.GetToField(), email.GetCCField(), email.GetSubjectField(), email.GetDateField(), email.GetEMLLength()));
+                }
             }
-            subfolders.ForEach(f => PrintTree(f, depth + 1, events));
+            subfolders.ForEach(f => PrintTree(f, depth + 1, emails, events));
         }
     }
 }

@@ -65,7 +65,7 @@ namespace GalteLor
 		private unsafe IAttach* lpOpenAttachment;
 		private unsafe IStream* lpAttachmentStream;
 		public unsafe MapiEmailRow()
-		: base(0, default(MapiRootObjectType), 0)
+		: base(null, default(MapiRootObjectType), null)
 		{
 			try
 			{

@@ -53,7 +53,6 @@ namespace GalteLor
 
 	public partial class MapiEventRow
 	{
-		private const uint PR_ENTRYID = 0x0FFF0102;
 		private const uint PR_BODY = 0x1000001F;
 		private const uint PidLidTimeZoneStruct = 0x82330102;
 		private const uint PidLidAppointmentRecur = 0x82160102;
@@ -68,23 +67,8 @@ namespace GalteLor
 		[return: MarshalAs( UnmanagedType.U1 )]
 		private unsafe bool LoadEventContainer( MapiContainer parent, MapiRow row )
 		{
-			MapiProperty entryId = row.PropertyForKey( PR_ENTRYID );
-			if ( entryId == null )
-			{
-				return false;
-			}
-			byte[] id = (byte[])entryId.GetValue();
-			uint objType;
-			IUnknown* obj;
-			fixed ( byte* lpb = id )
-			{
-				if ( ( (IMAPIFolder*)parent.GetParentObject() )->OpenEntry( (uint)id.Length, lpb, null, 0, &objType, &obj ) < 0 )
-				{
-					return false;
-				}
-			}
-			lpEventObj = (IMessage*)obj;
-			return true;
+			lpEventObj = OpenMessage( parent, row );
+			return lpEventObj != null;
 		}
 
 		[return: MarshalAs( UnmanagedType.U1 )]

@@ -22,6 +22,8 @@ namespace GalteLor
 	/// </summary>
 	public unsafe class MapiRow : IDisposable
 	{
+		private const uint PR_ENTRYID = 0x0FFF0102;
+
 		public Dictionary<uint, MapiProperty> properties;
 		protected bool isLoaded;
 		protected IUnknown* mapiObject;
@@ -85,6 +87,30 @@ namespace GalteLor
 					return ( true );
 				}
 			}
+		}
+
+		/// <summary>
+		/// The message a row of the parent folder's contents table stands for, opened by the row's
+		/// entry id; null when it can't be.
+		/// </summary>
+		protected static unsafe IMessage* OpenMessage( MapiContainer parent, MapiRow row )
+		{
+			MapiProperty entryId = row.PropertyForKey( PR_ENTRYID );
+			if ( entryId == null )
+			{
+				return ( null );
+			}
+			byte[] id = (byte[])entryId.GetValue();
+			uint objType;
+			IUnknown* obj;
+			fixed ( byte* lpb = id )
+			{
+				if ( ( (IMAPIFolder*)parent.GetParentObject() )->OpenEntry( (uint)id.Length, lpb, null, 0, &objType, &obj ) < 0 )
+				{
+					return ( null );
+				}
+			}
+			return ( (IMessage*)obj );
 		}
 
 		public void Dispose()

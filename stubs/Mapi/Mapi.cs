@@ -93,6 +93,49 @@ namespace GalteLor
 		private IntPtr handle;
 		public int GetProps( _SPropTagArray* lpPropTagArray, uint ulFlags, uint* lpcValues, _SPropValue** lppPropArray ) => MapiHandle.Of( handle ).node.GetProps( lpPropTagArray, lpcValues, lppPropArray );
 		public int GetRecipientTable( uint ulFlags, IMAPITable** lppTable ) => MapiHandle.Of( handle ).node.OpenTable( n => n.recipients, lppTable );
+		public int GetAttachmentTable( uint ulFlags, IMAPITable** lppTable ) => MapiHandle.Of( handle ).node.OpenTable( n => n.attachments, lppTable );
+
+		/// <summary>The attachment whose PR_ATTACH_NUM is ulAttachmentNum.</summary>
+		public int OpenAttach( uint ulAttachmentNum, Guid* lpInterface, uint ulFlags, IAttach** lppAttach )
+		{
+			MapiNode attachment = MapiHandle.Of( handle ).node.attachments.Find( a => a.props.Exists( p => p.Key == MAPI.PR_ATTACH_NUM && (int)p.Value == ulAttachmentNum ) );
+			*lppAttach = ( attachment == null ) ? null : (IAttach*)MapiHandle.Open( attachment, null );
+			return ( attachment == null ) ? unchecked( (int)MAPI.MAPI_E_NOT_FOUND ) : MAPI.S_OK;
+		}
+
+		public uint Release() => MapiHandle.Of( handle ).Release();
+	}
+
+	public unsafe struct IAttach
+	{
+		private IntPtr handle;
+
+		/// <summary>A binary property as a stream to read (lpiid IID_IStream).</summary>
+		public int OpenProperty( uint ulPropTag, Guid* lpiid, uint ulInterfaceOptions, uint ulFlags, IUnknown** lppUnk )
+		{
+			int found = MapiHandle.Of( handle ).node.props.FindIndex( p => p.Key == ulPropTag && p.Value is byte[] );
+			*lppUnk = ( found < 0 ) ? null : MapiHandle.Open( null, null, (byte[])MapiHandle.Of( handle ).node.props[ found ].Value );
+			return ( found < 0 ) ? unchecked( (int)MAPI.MAPI_E_NOT_FOUND ) : MAPI.S_OK;
+		}
+
+		public uint Release() => MapiHandle.Of( handle ).Release();
+	}
+
+	/// <summary>A property's bytes, read from the start; cursor is the read position.</summary>
+	public unsafe struct IStream
+	{
+		private IntPtr handle;
+
+		public int Read( void* pv, uint cb, uint* pcbRead )
+		{
+			MapiHandle stream = MapiHandle.Of( handle );
+			int count = (int)Math.Min( cb, (uint)( stream.data.Length - stream.cursor ) );
+			Marshal.Copy( stream.data, stream.cursor, (IntPtr)pv, count );
+			stream.cursor += count;
+			*pcbRead = (uint)count;
+			return MAPI.S_OK;
+		}
+
 		public uint Release() => MapiHandle.Of( handle ).Release();
 	}
 
@@ -133,8 +176,9 @@ namespace GalteLor
 	}
 
 	/// <summary>
-	/// One open object: its reference count and what it stands for, a node of the store or a table
-	/// of nodes with its cursor. The unmanaged struct holds only this object's GCHandle.
+	/// One open object: its reference count and what it stands for, a node of the store, a table
+	/// of nodes or a stream of bytes, with its cursor. The unmanaged struct holds only this object's
+	/// GCHandle.
 	/// </summary>
 	internal sealed class MapiHandle
 	{
@@ -144,11 +188,12 @@ namespace GalteLor
 		private IntPtr native;
 		internal MapiNode node;
 		internal List<MapiNode> rows;
+		internal byte[] data;
 		internal int cursor;
 
-		internal static unsafe IUnknown* Open( MapiNode node, List<MapiNode> rows )
+		internal static unsafe IUnknown* Open( MapiNode node, List<MapiNode> rows, byte[] data = null )
 		{
-			MapiHandle h = new MapiHandle { node = node, rows = rows };
+			MapiHandle h = new MapiHandle { node = node, rows = rows, data = data };
 			h.self = GCHandle.Alloc( h );
 			h.native = Marshal.AllocHGlobal( IntPtr.Size );
 			Marshal.WriteIntPtr( h.native, GCHandle.ToIntPtr( h.self ) );
@@ -244,6 +289,7 @@ namespace GalteLor
 		internal const uint PT_I2 = 0x0002, PT_LONG = 0x0003, PT_ERROR = 0x000A, PT_BOOLEAN = 0x000B, PT_I8 = 0x0014,
 			PT_STRING8 = 0x001E, PT_UNICODE = 0x001F, PT_SYSTIME = 0x0040, PT_BINARY = 0x0102;
 		private const uint PR_ENTRYID = 0x0FFF0102, PR_DISPLAY_NAME_W = 0x3001001F;
+		internal const uint PR_ATTACH_NUM = 0x0E210003;
 
 		// MAPI's object types of the store file's elements
 		private static readonly Dictionary<string, uint> sObjectTypes = new Dictionary<string, uint> { { "store", 1 }, { "folder", 3 }, { "message", 5 }, { "recipient", 6 }, { "attachment", 7 } };
@@ -255,8 +301,9 @@ namespace GalteLor
 		/// Loads a store from an XML file: &lt;store&gt; with &lt;folder&gt;s, which hold folders
 		/// and &lt;message&gt;s, which hold &lt;recipient&gt;s and &lt;attachment&gt;s; each
 		/// element's properties are &lt;prop tag="0x..."&gt;value&lt;/prop&gt; (an attachment's
-		/// data is its PR_ATTACH_DATA_BIN, 0x37010102, in hex), a name attribute is its display name,
-		/// and an entryid attribute (hex) its entry id, else one is made.
+		/// data is its PR_ATTACH_DATA_BIN, 0x37010102, in hex; its PR_ATTACH_NUM is its place), a
+		/// name attribute is its display name, and an entryid attribute (hex) its entry id, else one
+		/// is made.
 		/// </summary>
 		public static int OpenStoreFile( string path, IMsgStore** lppMDB )
 		{
@@ -299,6 +346,9 @@ namespace GalteLor
 			foreach ( XElement child in element.Elements().Where( e => e.Name.LocalName != "prop" ) )
 			{
 				MapiNode loaded = Load( child, node.store );
+				// an attachment is numbered by its place in the message
+				if ( loaded.objType == 7 )
+					loaded.props.Add( new KeyValuePair<uint, object>( PR_ATTACH_NUM, parent.attachments.Count ) );
 				( loaded.objType == 3 ? parent.folders : loaded.objType == 5 ? parent.messages : loaded.objType == 6 ? parent.recipients : parent.attachments ).Add( loaded );
 			}
 			return node;
