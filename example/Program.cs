@@ -103,17 +103,23 @@ namespace Example
             Console.WriteLine("{0}{1} ({2} items)", new string(' ', depth * 2), folder.GetContainerName(), rows.Count);
             foreach (MapiRow row in rows)
             {
-                MapiProperty messageClass = row.PropertyForKey(0x001A001F);
-                using (MapiEventRow item = new MapiEventRow())
+                string messageClass = row.PropertyForKey(0x001A001F)?.AsString();
+                if (messageClass == "IPM.Appointment")
                 {
-                    if (messageClass != null && messageClass.AsString() == "IPM.Appointment" && item.InitWithRow(folder, row))
-                        events.Add(item.ToString());
+                    using (MapiEventRow item = new MapiEventRow())
+                    {
+                        if (item.InitWithRow(folder, row))
+                            events.Add(item.ToString());
+                    }
                 }
-                using (MapiEmailRow email = new MapiEmailRow())
+                else if (messageClass == "IPM.Note")
                 {
-                    if (messageClass != null && messageClass.AsString() == "IPM.Note" && email.Init(folder, row))
-                        emails.Add(string.Format("From: {0}\nTo: {1}\nCc: {2}\nSubject: {3}\nDate: {4}\nEML length: {5} bytes\n",
-                            email.GetFromField(), email.GetToField(), email.GetCCField(), email.GetSubjectField(), email.GetDateField(), email.GetEMLLength()));
+                    using (MapiEmailRow email = new MapiEmailRow())
+                    {
+                        if (email.Init(folder, row))
+                            emails.Add(string.Format("From: {0}\nTo: {1}\nCc: {2}\nSubject: {3}\nDate: {4}\nEML length: {5} bytes\n",
+                                email.GetFromField(), email.GetToField(), email.GetCCField(), email.GetSubjectField(), email.GetDateField(), email.GetEMLLength()));
+                    }
                 }
             }
             subfolders.ForEach(f => PrintTree(f, depth + 1, emails, events));

@@ -311,6 +311,8 @@ namespace Tests
             string rtf = "2D0000002B0000004C5A4675F1C5C7A703000A007263706731323542320AF32068656C090020627705B06C647D0A800FA0";
             string props = P("0x0E1D001F", "Café") + P("0x0042001F", "Zoë Ng") + P("0x0065001F", "zoe@example.org") + P("0x3FDE0003", "1252") +
                            P("0x1000001F", "Crème brûlée") + P("0x10130102", "3C623E43E9653C2F623E") + P("0x10090102", rtf) + P("0x340D0003", "0") + Attached;
+            string rtfText = B64(System.Text.Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\ansicpg1252\\pard hello world}\r\n"));
+            string fileName = "=?utf-8?B?" + B64(System.Text.Encoding.UTF8.GetBytes("Ünïcode.bin")) + "?=";
             string attachment = "<attachment>" + P("0x3707001F", "Ünïcode.bin") + P("0x37050003", "1") + P("0x37010102", "00FF10") + "</attachment>";
             string eml =
                 "From: =?utf-8?B?" + B64(System.Text.Encoding.UTF8.GetBytes("Zoë Ng")) + "?= <zoe@example.org>\r\n" +
@@ -319,18 +321,17 @@ namespace Tests
                 "Content-Type: multipart/alternative; boundary=\"=_alternative_part\"\r\n\r\n" +
                 "--=_alternative_part\r\nContent-Type: text/plain" + charset + B64(cp1252.GetBytes("Crème brûlée")) + "\r\n" +
                 "--=_alternative_part\r\nContent-Type: text/rtf\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-                B64(System.Text.Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\ansicpg1252\\pard hello world}\r\n")) + "\r\n" +
+                rtfText + "\r\n" +
                 "--=_alternative_part\r\nContent-Type: text/html" + charset + B64(cp1252.GetBytes("<b>Cée</b>")) + "\r\n" +
                 "--=_alternative_part--\r\n" +
-                "--=_mixed_part\r\nContent-Disposition: attachment; filename=\"=?utf-8?B?" + B64(System.Text.Encoding.UTF8.GetBytes("Ünïcode.bin")) + "?=\"\r\n" +
-                "Content-Type: application/octet-stream; name=\"=?utf-8?B?" + B64(System.Text.Encoding.UTF8.GetBytes("Ünïcode.bin")) + "?=\"\r\n" +
+                "--=_mixed_part\r\nContent-Disposition: attachment; filename=\"" + fileName + "\"\r\n" +
+                "Content-Type: application/octet-stream; name=\"" + fileName + "\"\r\n" +
                 "Content-Transfer-Encoding: base64\r\n\r\nAP8Q\r\n--=_mixed_part--\r\n";
             Assert.Equal((uint)eml.Length, Email(props, attachment).GetEMLLength());
 
             // RTF the store keeps uncompressed goes out as it is
-            int rtfPart = B64(System.Text.Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\ansicpg1252\\pard hello world}\r\n")).Length;
             int rawPart = B64(new byte[rtf.Length / 2]).Length;
-            Assert.Equal((uint)(eml.Length - rtfPart + rawPart), Email(props.Replace(P("0x340D0003", "0"), P("0x340D0003", "0x8000")), attachment).GetEMLLength());
+            Assert.Equal((uint)(eml.Length - rtfText.Length + rawPart), Email(props.Replace(P("0x340D0003", "0"), P("0x340D0003", "0x8000")), attachment).GetEMLLength());
 
             // base64 in lines of 76 characters: 800 make 11 lines
             string single = "From: ada@example.org\r\nSubject: Report\r\nMIME-Version: 1.0\r\n" +

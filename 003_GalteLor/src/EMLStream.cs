@@ -60,22 +60,20 @@ namespace GalteLor
 
 			if ( row.HasAttachments() )
 			{
-				Header( eml, "Content-Type", "multipart/mixed; boundary=\"" + MixedBoundary + "\"" );
-				Text( eml, "\r\n" );
+				List<Action> parts = new List<Action>();
 				if ( bodies.Count > 0 )
-				{
-					Text( eml, "--" + MixedBoundary + "\r\n" );
-					Bodies( row, eml, bodies );
-				}
+					parts.Add( () => Bodies( row, eml, bodies ) );
 				foreach ( msg_attachment_t attachment in ( row.GetAttachmentInfo() ?? new msg_attachment_t[ 0 ] ).Where( a => a.isValid ) )
 				{
-					string name = "\"" + EncodedWord( attachment.filename ?? "attachment" ) + "\"";
-					Text( eml, "--" + MixedBoundary + "\r\n" );
-					Header( eml, "Content-Disposition", "attachment; filename=" + name );
-					Header( eml, "Content-ID", attachment.contentID == null ? null : "<" + attachment.contentID + ">" );
-					Part( eml, ( attachment.mimeTag ?? "application/octet-stream" ) + "; name=" + name, row.ReadAttachment( attachment ) );
+					parts.Add( () =>
+					{
+						string name = "\"" + EncodedWord( attachment.filename ?? "attachment" ) + "\"";
+						Header( eml, "Content-Disposition", "attachment; filename=" + name );
+						Header( eml, "Content-ID", attachment.contentID == null ? null : "<" + attachment.contentID + ">" );
+						Part( eml, ( attachment.mimeTag ?? "application/octet-stream" ) + "; name=" + name, row.ReadAttachment( attachment ) );
+					} );
 				}
-				Text( eml, "--" + MixedBoundary + "--\r\n" );
+				Multipart( eml, "mixed", MixedBoundary, parts );
 			}
 			else
 			{
@@ -85,19 +83,23 @@ namespace GalteLor
 
 		private static void Bodies( MapiEmailRow row, Stream eml, List<KeyValuePair<string, byte[]>> bodies )
 		{
-			if ( !row.IsMultipart() )
-			{
+			if ( row.IsMultipart() )
+				Multipart( eml, "alternative", AlternativeBoundary, bodies.Select( body => (Action)( () => Part( eml, body.Key, body.Value ) ) ) );
+			else
 				Part( eml, bodies[ 0 ].Key, bodies[ 0 ].Value );
-				return;
-			}
-			Header( eml, "Content-Type", "multipart/alternative; boundary=\"" + AlternativeBoundary + "\"" );
+		}
+
+		/// <summary>A multipart's type header, a blank line, each part after its boundary, then the closing boundary.</summary>
+		private static void Multipart( Stream eml, string subtype, string boundary, IEnumerable<Action> parts )
+		{
+			Header( eml, "Content-Type", "multipart/" + subtype + "; boundary=\"" + boundary + "\"" );
 			Text( eml, "\r\n" );
-			foreach ( KeyValuePair<string, byte[]> body in bodies )
+			foreach ( Action part in parts )
 			{
-				Text( eml, "--" + AlternativeBoundary + "\r\n" );
-				Part( eml, body.Key, body.Value );
+				Text( eml, "--" + boundary + "\r\n" );
+				part();
 			}
-			Text( eml, "--" + AlternativeBoundary + "--\r\n" );
+			Text( eml, "--" + boundary + "--\r\n" );
 		}
 
 		/// <summary>The part's type and encoding headers, a blank line, then its data in base64 lines.</summary>

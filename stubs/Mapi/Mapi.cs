@@ -113,8 +113,9 @@ namespace GalteLor
 		/// <summary>A binary property as a stream to read (lpiid IID_IStream).</summary>
 		public int OpenProperty( uint ulPropTag, Guid* lpiid, uint ulInterfaceOptions, uint ulFlags, IUnknown** lppUnk )
 		{
-			int found = MapiHandle.Of( handle ).node.props.FindIndex( p => p.Key == ulPropTag && p.Value is byte[] );
-			*lppUnk = ( found < 0 ) ? null : MapiHandle.Open( null, null, (byte[])MapiHandle.Of( handle ).node.props[ found ].Value );
+			List<KeyValuePair<uint, object>> props = MapiHandle.Of( handle ).node.props;
+			int found = props.FindIndex( p => p.Key == ulPropTag && p.Value is byte[] );
+			*lppUnk = ( found < 0 ) ? null : MapiHandle.Open( null, null, (byte[])props[ found ].Value );
 			return ( found < 0 ) ? unchecked( (int)MAPI.MAPI_E_NOT_FOUND ) : MAPI.S_OK;
 		}
 
