@@ -175,9 +175,10 @@ namespace BelveDex
 
         public bool UpdateTXTRecord(Dictionary<string, object> txtRecordDictionary)
         {
-            // The old buffer is freed before the new one replaces it.
-            free_unmanaged_memory_strings();
+            // The new record is generated first, so a dictionary it can't take leaves the old one in
+            // place; the old buffer is freed before the new one replaces it.
             byte[] bytes = _GenerateTxtRecordBytes(txtRecordDictionary);
+            free_unmanaged_memory_strings();
             _txtRecordLength = bytes.Length;
             _txtRecord = (byte*)NativeMethods.Calloc((UIntPtr)(uint)_txtRecordLength, (UIntPtr)1u);
             Marshal.Copy(bytes, 0, new IntPtr(_txtRecord), _txtRecordLength);
