@@ -205,7 +205,6 @@ namespace Tests
             }
         }
 
-        // every email here has a sender: Init reads one of the sender properties without a check
         private const string Sender = "<prop tag=\"0x0065001F\">ada@example.org</prop>";
         private const string Subject = "<prop tag=\"0x0E1D001F\">Report</prop>" + Sender;
         private const string PlainText = "<prop tag=\"0x1000001F\">All green.</prop>";
@@ -281,6 +280,8 @@ namespace Tests
             Assert.Equal("Ada <ada@x.org>", Email(subject + P("0x0042001F", "Ada") + P("0x0C1F001F", "ada@x.org")).GetFromField());
             Assert.Equal("ada@example.org", Email(subject + Sender + P("0x0C1F001F", "ada@x.org")).GetFromField());
             Assert.Equal("ada@x.org", Email(subject + P("0x0C1F001F", "ada@x.org")).GetFromField());
+            Assert.Equal("Ada", Email(subject + P("0x0042001F", "Ada")).GetFromField());
+            Assert.Null(Email(subject).GetFromField());
 
             Assert.Equal("RE: Report", Email(Sender + PlainText + P("0x003D001F", "RE: ") + P("0x0037001F", "Report")).GetSubjectField());
             Assert.Null(Email(Sender + PlainText + P("0x0037001F", "Report")));

@@ -361,17 +361,20 @@ namespace GalteLor
 			MapiProperty prop2 = PropertyForKey(0x0042001Fu);
 			MapiProperty prop3 = PropertyForKey(0x0C1F001Fu);
 			// With a display name, the sender is "Name <address>", using property 0x0065001F first
-			// and falling back to 0x0C1F001F.
+			// and falling back to 0x0C1F001F; with neither address it is the name alone, and with
+			// no sender property at all it stays null.
 			if (prop2 != null)
 			{
 				if (prop1 != null)
 					fromField = prop2.AsString() + " <" + prop1.AsString() + ">";
-				else
+				else if (prop3 != null)
 					fromField = prop2.AsString() + " <" + prop3.AsString() + ">";
+				else
+					fromField = prop2.AsString();
 			}
 			else if (prop1 != null)
 				fromField = prop1.AsString();
-			else
+			else if (prop3 != null)
 				fromField = prop3.AsString();
 			return true;
 		}
