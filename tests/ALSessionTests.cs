@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using AutoLoader;
 using Claunia.PropertyList;
@@ -18,6 +20,7 @@ namespace Tests
     public class ALSessionTests : IDisposable
     {
         private const string Type = "_altest._tcp";
+        private const string Password = "secret";
         private readonly ALSession _session = new ALSession(Type);
         private readonly List<string> _events = new List<string>();
         private readonly List<ALPeer> _peers = new List<ALPeer>();
@@ -25,6 +28,7 @@ namespace Tests
 
         public ALSessionTests()
         {
+            _session.Password = Password;
             _session.ALSessionShouldAcceptPeerCertificatesEvent += (s, local, peer) =>
             {
                 _acceptedPeerCertificate = new X509Certificate(peer[0].GetRawCertData());
@@ -87,7 +91,7 @@ namespace Tests
             Assert.True(peer.Connect("localhost", port));
             if (authenticate)
             {
-                peer.SendCommand(ALPeer.PasswordCommand, null);
+                peer.SendCommand(ALPeer.PasswordCommand, Encoding.UTF8.GetBytes(Password));
                 peer.StartPinging();
             }
             return peer;
@@ -141,7 +145,19 @@ namespace Tests
             byte[] sample = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
             Assert.True(peer.SendCommand(ALPeer.BenchmarkCommand, sample));
             Assert.Equal(sample, peer.WaitForCommand(ALPeer.BenchmarkCommand, 5000));
+            Assert.True(peer.SendCommand(ALPeer.BenchmarkCommand, null));
+            Assert.Equal(new byte[0], peer.WaitForCommand(ALPeer.BenchmarkCommand, 5000));
             Assert.False(WaitFor("mismatch", seconds: 1));
+        }
+
+        [Fact]
+        public void PeerLeavingInTheMiddleOfABenchmark_InterruptsSession()
+        {
+            ALPeer peer = Join(Start());
+            // a benchmark packet announcing 100 bytes, then 3 of them
+            Assert.True(peer.SendRaw(new byte[] { 2, 0, 0, 0, 100, 0, 0, 0, 1, 2, 3 }));
+            peer.Disconnect();
+            Assert.True(WaitFor("interrupted", seconds: 30));
         }
 
         [Fact]
@@ -153,6 +169,24 @@ namespace Tests
             Assert.True(WaitFor("mismatch"));
             Assert.NotNull(peer.WaitForCommand(-1, 5000));
             Assert.Null(peer.WaitForCommand(ALPeer.BenchmarkCommand, 0));
+        }
+
+        [Fact]
+        public void WrongPassword_EndsConnection_WithVersionMismatch()
+        {
+            ALPeer peer = Join(Start(), authenticate: false);
+            peer.SendCommand(ALPeer.PasswordCommand, Encoding.UTF8.GetBytes("not the password"));
+            Assert.True(WaitFor("mismatch"));
+            Assert.NotNull(peer.WaitForCommand(-1, 5000));
+        }
+
+        [Fact]
+        public void ClientFailingTheHandshake_SessionAcceptsTheNextPeer()
+        {
+            int port = Start();
+            new TcpClient("localhost", port).Close();
+            Assert.True(Task.Run(() => Join(port)).Wait(15000));
+            Assert.True(WaitFor("active"));
         }
 
         [Fact]
@@ -191,6 +225,36 @@ namespace Tests
             Assert.True(ALPeer.WriteText(theirs, "from the session"));
             Assert.True(fromSession.TryTake(out string received, 5000));
             Assert.Equal(theirs._StreamID + ":from the session", received);
+        }
+
+        [Fact]
+        public void MuxerStalledOnAnotherConnection_DoesNotHoldUpTheSessionsStreams()
+        {
+            ALPeer peer = JoinWithPayloadChannel();
+            // another muxer in this process, on a connection whose far end reads nothing
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Server.ReceiveBufferSize = 65536;
+            listener.Start();
+            using (TcpClient near = new TcpClient("localhost", ((IPEndPoint)listener.LocalEndpoint).Port) { SendBufferSize = 65536 })
+            using (TcpClient far = listener.AcceptTcpClient())
+            {
+                // the slave's answer to the master's initializer: ids from 0x80000000 on
+                far.GetStream().Write(new byte[] { 0, 0, 0, 0, 0x80, 0, 0, 0 }, 0, 8);
+                ALNoSecurityProvider medium = new ALNoSecurityProvider();
+                medium.InitializeSecurityOnStream(near.GetStream(), ALSecurityRole.ALSecurityRoleServer);
+                ALStreamMuxer stalled = new ALStreamMuxer(medium);
+                Assert.True(stalled.StartAsMaster(true));
+                byte[] large = new byte[4 << 20];
+                Assert.True(stalled.NewStreamWithName("stalled").WriteData(ref large));
+                Thread.Sleep(1000);
+
+                ALStream mine = peer.NewStreamWithName("peer");
+                ALPeer.WriteText(mine, "hello");
+                Task<string> answer = Task.Run(() => ALPeer.ReadText(mine));
+                Assert.True(answer.Wait(5000));
+                Assert.Equal("answer to hello", answer.Result);
+            }
+            listener.Stop();
         }
 
         [Fact]

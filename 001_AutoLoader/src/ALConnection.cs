@@ -47,6 +47,7 @@ namespace AutoLoader
         };
         private const int ALPingInterval = 3;
         private const int ALPingTimeout = 20;
+        private const uint ALUnauthorizedPayloadMax = 1024;
         private bool _hasDisconnected = false;
         private DateTime _lastTickle = DateTime.Now;
         private const string ALControlHandshakeRemoteInterfaceTypeKey = "RemoteInterfaceType";
@@ -109,7 +110,7 @@ namespace AutoLoader
 
                 SMLogging.Log("{0}: Initializing control stream: {1}", this, _controlStream);
 
-                _controlWriteLock = new EventWaitHandle(false, EventResetMode.AutoReset, "Control Stream Write Lock");
+                _controlWriteLock = new EventWaitHandle(false, EventResetMode.AutoReset);
                 _controlWriteLock.Set();
             }
 
@@ -173,11 +174,13 @@ namespace AutoLoader
 
             byte[] packetAsBytes = _ControlPacketToByteArray(packet);
 
-            writeSuccess = _controlStream.WriteData(ref packetAsBytes, 0, packetAsBytes.Length, false);
+            // Destroy may have cleared the control stream since the caller looked
+            ALStream controlStream = _controlStream;
+            writeSuccess = controlStream != null && controlStream.WriteData(ref packetAsBytes, 0, packetAsBytes.Length, false);
 
             if (writeSuccess && packet.commandPayloadSize > 0)
             {
-                writeSuccess = _controlStream.WriteData(ref payload, 0, payload.Length, false);
+                writeSuccess = controlStream.WriteData(ref payload, 0, payload.Length, false);
             }
 
             _controlWriteLock.Set();
@@ -206,10 +209,13 @@ namespace AutoLoader
                 {
                     // if the connection isn't authorized --- because the server is in password-protected mode and the
                     // client hasn't logged in yet --- only a ping and a password command
-                    // are acceptable.  If we get anything else, we disconnect.
+                    // are acceptable.  If we get anything else, or a password other than the session's, we disconnect.
 
-                    if (command != ALStreamControlCommand.ALStreamControlPingCommand &&
-                        command != ALStreamControlCommand.ALStreamControlPasswordCommand)
+                    bool wrongPassword = command == ALStreamControlCommand.ALStreamControlPasswordCommand &&
+                                         _session.Password != null && !_session.Password.Equals(Encoding.UTF8.GetString(payload));
+
+                    if ((command != ALStreamControlCommand.ALStreamControlPingCommand &&
+                         command != ALStreamControlCommand.ALStreamControlPasswordCommand) || wrongPassword)
                     {
                         SMLogging.Log("{0} - Received control command when the connection hasn't been authorized", this);
                     
@@ -322,6 +328,15 @@ namespace AutoLoader
 
             packet = _ByteArrayToControlPacket(packetData);
 
+            // before the password only a ping and a password are taken: a larger payload is not read
+            if (!_connectionAuthorized && packet.commandPayloadSize > ALUnauthorizedPayloadMax)
+            {
+                SMLogging.Log("{0} - Payload of {1} bytes before the connection was authorized", this, packet.commandPayloadSize);
+                command = ALStreamControlCommand.ALStreamControlPingCommand;
+                payload = null;
+                return false;
+            }
+
             DateTime commandReceivedAt = DateTime.Now;
 
             if (packet.controlCommandID == (uint)ALStreamControlCommand.ALStreamControlBenchmarkCommand)
@@ -331,7 +346,7 @@ namespace AutoLoader
 
             command = (ALStreamControlCommand)packet.controlCommandID;
 
-            byte[] commandPayload = null;
+            byte[] commandPayload = new byte[0];
 
             if (packet.commandPayloadSize > 0)
             {
@@ -340,6 +355,8 @@ namespace AutoLoader
 
                 if (commandPayload == null || commandPayload.Length == 0)
                 {
+                    // no sample is coming any more: let the watchdog time the connection out
+                    _sampling = false;
                     payload = null;
                     return false;
                 }
@@ -471,24 +488,26 @@ namespace AutoLoader
             // block on accepting on that socket, then instantiate the payload security provider and complete the SSL negotiation on a thread
             TcpClient payloadChannelTcpClient = _payloadChannelTcpListener.AcceptTcpClient();
 
-            // read a length-prepended UTF-8 string from the client, to validate the secondary connection
+            // read a length-prepended UTF-8 string from the client, to validate the secondary connection;
+            // a length other than the cookie's is not read
             string cookie = null;
             const int longLen = sizeof(ulong);
-            byte[] msgLenBytes = new byte[longLen];
+            byte[] msgLenBytes = null;
             ulong msgLen = 0;
             byte[] cookieUTF8 = null;
-            payloadChannelTcpClient.GetStream().Read(msgLenBytes, 0, longLen);
-            msgLen = BitConverter.ToUInt64(msgLenBytes, 0);
-            cookieUTF8 = new byte[msgLen];
-            payloadChannelTcpClient.GetStream().Read(cookieUTF8, 0, (int)msgLen);
-            cookie = Encoding.UTF8.GetString(cookieUTF8);
+            ALStream cookieStream = new ALStream(0, "Payload cookie", payloadChannelTcpClient.GetStream());
+            if ((msgLenBytes = cookieStream.ReadDataOfLength(longLen)) != null)
+                msgLen = BitConverter.ToUInt64(msgLenBytes, 0);
+            if (msgLen == (ulong)Encoding.UTF8.GetByteCount(_payloadConnectionValidation) &&
+                (cookieUTF8 = cookieStream.ReadDataOfLength((int)msgLen)) != null)
+                cookie = Encoding.UTF8.GetString(cookieUTF8);
             if (!_payloadConnectionValidation.Equals(cookie))
             {
                 SMLogging.Log("Failed to validate incoming payload connection.");
 
                 // break the connection and kick back out
                 _payloadChannelTcpListener.Stop();
-                payloadChannelTcpClient = null;
+                payloadChannelTcpClient.Close();
                 return;
             }
 
@@ -499,7 +518,7 @@ namespace AutoLoader
             {
                 SMLogging.Log("{0}: Payload security provider {1} did not initialize", this, _payloadSecurityProvider);
                 _payloadChannelTcpListener.Stop();
-                payloadChannelTcpClient = null;
+                payloadChannelTcpClient.Close();
                 _payloadSecurityProvider = null;
                 return;
             }
@@ -512,7 +531,7 @@ namespace AutoLoader
             {
                 SMLogging.Log("{0}: Payload muxer did not initialize", this);
                 _payloadChannelTcpListener.Stop();
-                payloadChannelTcpClient = null;
+                payloadChannelTcpClient.Close();
                 _payloadSecurityProvider = null;
                 _muxer = null;
                 return;

@@ -103,9 +103,8 @@ namespace AutoLoader
 			{
 				SMLogging.Log ("Exception in ValidateRemoteCertificate: {0}", e);
 				
-				// If we failed to access some value here, we'll fail authentication.
-				
-				authorizationLock.Set ();
+				// If we failed to access some value here, we'll fail authentication, and ClientAuthorized
+				// signals the waiting handshake.
 				
 				return false;
 			}
@@ -248,8 +247,7 @@ namespace AutoLoader
 
         static X509Certificate2 sSessionCert = null;
 		
-		EventWaitHandle authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset,
-		                                                         kALSSLProviderAuthorizationLock);
+		EventWaitHandle authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset);
         #region OP_MICROSOFT_BIG_SSLV3_BUFFER workaround
         
         // The sCertPurgatoryLock is held while the AuthRoot certificates have been removed from
@@ -257,8 +255,7 @@ namespace AutoLoader
         
         static EventWaitHandle sCertPurgatoryLock = new EventWaitHandle (true, EventResetMode.AutoReset, 
                                                                         kCROverflowWorkaroundLock);
-        EventWaitHandle certPurgatoryLock = new EventWaitHandle (false, EventResetMode.AutoReset, 
-                                                                 kCROverflowWorkaroundLockInstance);
+        EventWaitHandle certPurgatoryLock = new EventWaitHandle (false, EventResetMode.AutoReset);
         
         // Store these certs globally (in the same application instance).
         // The user list holds only certificates that are not in the machine AuthRoot store.
@@ -278,9 +275,12 @@ namespace AutoLoader
 			
 			// Check the registry for a setting that forces the workaround on
 			Microsoft.Win32.RegistryKey bsKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey ("Software\\Apple Inc.\\Migration Assistant");
+			object workaroundSetting = (bsKey != null) ? bsKey.GetValue ("SSLOverflowWorkaroundEnabled") : null;
+			if (bsKey != null)
+				bsKey.Close ();
 			
 			// SSLOverflowWorkaroundEnabled = 1 to Enable; otherwise Check
-			if (bsKey != null && ((bsKey.GetValue ("SSLOverflowWorkaroundEnabled") as int?) == 1))
+			if ((workaroundSetting as int?) == 1)
 			{
 				__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_workaround_enabled = true;
 				return;

@@ -50,6 +50,14 @@ namespace AutoLoader
                 }
             }
         }
+        // the password a peer must send before any other command; null takes any
+        private string _password = null;
+        public string Password
+        {
+            get { return _password; }
+            set { _password = value; }
+        }
+
         private ALConnection _activeConnection = null;
         private ALSSLProvider _securityProvider = null;
 
@@ -210,6 +218,8 @@ namespace AutoLoader
                 if (!tempConnection.StartWithTimeout(_hasEverBeenConnected))
                 {
                     SMLogging.Log("{0}: Failed to start ALConnection!", this);
+                    // listen for the next client
+                    _tcpListener.BeginAcceptTcpClient(new AsyncCallback(ClientAccepted), _tcpListener);
                     return;
                 }
 

@@ -37,6 +37,9 @@ namespace AutoLoader
             public uint chunkSize;
         }
 
+        // what a chunk header takes on the medium, as WriteChunkHeader writes it: command, stream id, size
+        private const uint ALMuxedChunkHeaderWireSize = sizeof(sbyte) + sizeof(uint) + sizeof(uint);
+
         private enum ALStreamCommands : sbyte
         {
             ALStreamFatalError = -1,
@@ -67,7 +70,7 @@ namespace AutoLoader
 
         private bool _interrupted;
 
-        private readonly EventWaitHandle _underlyingMediumLock = new EventWaitHandle(false, EventResetMode.AutoReset, "_underlyingMediumLock");
+        private readonly EventWaitHandle _underlyingMediumLock = new EventWaitHandle(false, EventResetMode.AutoReset);
 
         public event ALStreamMuxer.ALStreamMuxerNewIncomingStreamHandler ALStreamMuxerNewIncomingStreamEvent;
 
@@ -222,9 +225,9 @@ namespace AutoLoader
                 aLMuxedChunkHeader.command = ALStreamCommands.ALStreamDataPacket;
                 aLMuxedChunkHeader.chunkSize = num;
                 aLMuxedChunkHeader.streamID = streamID;
-                WriteChunkHeader(aLMuxedChunkHeader);
+                var headerWritten = WriteChunkHeader(aLMuxedChunkHeader);
                 SMLogging.LogV("VVV V [{0},{1}] wrote mux header: [{2}, {3}]", streamID, flag ? "d" : "i", aLMuxedChunkHeader.streamID, aLMuxedChunkHeader.chunkSize);
-                if (!_WriteToUnderlyingMedium(array2, (int)aLMuxedChunkHeader.chunkSize))
+                if (!headerWritten || !_WriteToUnderlyingMedium(array2, (int)aLMuxedChunkHeader.chunkSize))
                 {
                     SMLogging.Log("VVV V [{0},{1}] write failed", streamID, flag ? "d" : "i", num);
                     _SelfDestruct();
@@ -233,8 +236,8 @@ namespace AutoLoader
                 }
                 SMLogging.LogV("VVV V [{0},{1}] wrote {2}b chunk data", streamID, flag ? "d" : "i", aLMuxedChunkHeader.chunkSize);
                 _underlyingMediumLock.Set();
-                aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(aLMuxedChunkHeader));
-                aLStream._AddRawBytesWritten((ulong)Marshal.SizeOf(aLMuxedChunkHeader) + aLMuxedChunkHeader.chunkSize);
+                aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
+                aLStream._AddRawBytesWritten(ALMuxedChunkHeaderWireSize + aLMuxedChunkHeader.chunkSize);
             }
             // the caller closed the stream and what it wrote has gone out: tell the peer, unless the
             // close came from the peer (the stream has left the tables) or the muxer is gone
@@ -491,7 +494,7 @@ namespace AutoLoader
                 // closed only after leaving the tables, so the stream's service thread sends no close back
                 aLStream._UpStream.Close();
                 aLStream._DownStream.Close();
-                aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(header));
+                aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
                 return;
             }
             if (aLStream == null)
@@ -526,7 +529,7 @@ namespace AutoLoader
                 aLStream._UpStream.Write(ref array, 0, (int)num);
                 SMLogging.LogV("^^^ ^ [{0},{1}] wrote {2}b of {3}b chunk data", header.streamID, flag ? "d" : "i", num, header.chunkSize);
             }
-            aLStream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(header));
+            aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
             aLStream._AddRawBytesRead(header.chunkSize);
         }
 

@@ -110,8 +110,14 @@ namespace Peer
             BitConverter.GetBytes((uint)command).CopyTo(packet, 0);
             BitConverter.GetBytes((uint)(packet.Length - 8)).CopyTo(packet, 4);
             payload?.CopyTo(packet, 8);
+            return SendRaw(packet);
+        }
+
+        /// <summary>Bytes on the control channel as they are, such as a packet cut short.</summary>
+        public bool SendRaw(byte[] bytes)
+        {
             lock (_controlWriteLock)
-                return _controlStream.WriteData(ref packet, 0, packet.Length, false);
+                return _controlStream.WriteData(ref bytes, 0, bytes.Length, false);
         }
 
         public void StartPinging()
