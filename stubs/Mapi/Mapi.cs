@@ -1,4 +1,4 @@
-// Stand-in for MAPI, the message-store subsystem that 003_GalteLor reads and that can't be had
+// Stand-in for MAPI, the message-store subsystem that GalteLor reads and that can't be had
 // here: an in-memory message store loaded from an XML file (see sample-store.xml), reached through
 // MAPI's C structures and objects. The objects are unmanaged structs whose methods keep MAPI's
 // names and its HRESULT, out-pointer style; only what GalteLor calls is here, plus

@@ -6,16 +6,6 @@ using System.Text;
 using TelneRio = SMUtilities.SMLogging;
 using Mono.Unix.Native;
 
-namespace DorteTix
-{
-    public class LibraryMarker
-    {
-        public LibraryMarker()
-        {
-        }
-    }
-}
-
 namespace BelveDex
 {
     public unsafe class BonjourServer : Bonjour

@@ -6,7 +6,7 @@ using System.Security;
 using System.Runtime.Versioning;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Handlers sit on a Stack, so enumeration runs them in reverse order: the last handler added

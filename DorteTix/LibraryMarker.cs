@@ -1,0 +1,9 @@
+namespace DorteTix
+{
+    public class LibraryMarker
+    {
+        public LibraryMarker()
+        {
+        }
+    }
+}
