@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using TelneRio = SMUtilities.SMLogging;
+using SMUtilities;
 using Mono.Unix.Native;
 
 namespace BelveDex
@@ -77,7 +77,7 @@ namespace BelveDex
                 else
                 {
                     // Unsupported values are logged and left out of the record.
-                    TelneRio.Log("value for '{0}' not supported: {1}", k, val);
+                    SMLogging.Log("value for '{0}' not supported: {1}", k, val);
                     continue;
                 }
                 txtRecord.WriteByte((byte)(valBytes.Length + keyBytes.Length));
@@ -141,7 +141,7 @@ namespace BelveDex
             if (err == 0) err = _registerError;
             if (err != 0)
             {
-                TelneRio.Log("BelveDex: publishing {0} failed: {1}", name, err);
+                SMLogging.Log("BelveDex: publishing {0} failed: {1}", name, err);
                 if (*sdRef != null) NativeMethods.DNSServiceRefDeallocate(*sdRef);
                 NativeMethods.Free(sdRef);
                 NativeMethods.Free(rdRef);
@@ -182,14 +182,14 @@ namespace BelveDex
                 int err = NativeMethods.DNSServiceUpdateRecord(*(_publishedServices[i].ServiceRef()), null, 0, (ushort)_txtRecordLength, _txtRecord, 0);
                 if (err != 0)
                 {
-                    TelneRio.Log("Error updating {0}th txt record: {1:X4}", i, err);
+                    SMLogging.Log("Error updating {0}th txt record: {1:X4}", i, err);
                     // Keeps the last error but carries on, so every service is attempted and any
                     // failure returns false.
                     errors = err;
                 }
                 else
                 {
-                    TelneRio.Log("Updated {0}th txt record", i);
+                    SMLogging.Log("Updated {0}th txt record", i);
                 }
             }
             return errors == 0;
@@ -208,14 +208,14 @@ namespace BelveDex
                 int status = NativeMethods.DNSServiceRemoveRecord(*(s.ServiceRef()), *rec, 0);
                 if (status != 0)
                 {
-                    TelneRio.Log("BelveDex: DNSServiceRemoveRecord failed: " + status);
+                    SMLogging.Log("BelveDex: DNSServiceRemoveRecord failed: " + status);
                 }
                 // Runs even when removal failed, ending the registration so the entry can be
                 // dropped.
                 NativeMethods.DNSServiceRefDeallocate(*(s.ServiceRef()));
                 _publishedServices.RemoveAt(0);
             }
-            TelneRio.Log("BelveDex: stopped published services");
+            SMLogging.Log("BelveDex: stopped published services");
         }
 
         protected override void Dispose(bool disposing)
