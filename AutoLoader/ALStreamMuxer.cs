@@ -21,10 +21,10 @@ namespace AutoLoader
 
             public uint streamIDMax;
 
-            public ALMuxInitializer(uint c, uint s)
+            public ALMuxInitializer(uint concurrentStreams, uint streamIDMax)
             {
-                concurrentStreams = c;
-                streamIDMax = s;
+                this.concurrentStreams = concurrentStreams;
+                this.streamIDMax = streamIDMax;
             }
         }
 
@@ -123,18 +123,18 @@ namespace AutoLoader
         {
             while (!_interrupted)
             {
-                var aLMuxedChunkHeader = ReadChunkHeader();
+                var header = ReadChunkHeader();
                 if (_interrupted)
                 {
                     break;
                 }
-                if (aLMuxedChunkHeader.command == ALStreamCommands.ALStreamFatalError)
+                if (header.command == ALStreamCommands.ALStreamFatalError)
                 {
                     SMLogging.Log("Encountered an error reading a muxed chunk header for incoming data.");
                     _SelfDestruct();
                     break;
                 }
-                _ServiceUpstream(aLMuxedChunkHeader);
+                _ServiceUpstream(header);
             }
             SMLogging.Log("{0}: Read incoming data exiting...", this);
         }
@@ -143,52 +143,50 @@ namespace AutoLoader
         {
             var result = default(ALMuxedChunkHeader);
             result.command = ALStreamCommands.ALStreamDataPacket;
-            var array = new byte[1];
-            var array2 = new byte[4];
-            var array3 = new byte[4];
-            if (!_securityProvider.ReadData(ref array, array.Length))
+            var commandByte = new byte[1];
+            var streamIDBytes = new byte[4];
+            var chunkSizeBytes = new byte[4];
+            if (!_securityProvider.ReadData(ref commandByte, commandByte.Length))
             {
                 result.command = ALStreamCommands.ALStreamFatalError;
             }
-            else if (!_securityProvider.ReadData(ref array2, array2.Length))
+            else if (!_securityProvider.ReadData(ref streamIDBytes, streamIDBytes.Length))
             {
                 result.command = ALStreamCommands.ALStreamFatalError;
             }
-            else if (!_securityProvider.ReadData(ref array3, array3.Length))
+            else if (!_securityProvider.ReadData(ref chunkSizeBytes, chunkSizeBytes.Length))
             {
                 result.command = ALStreamCommands.ALStreamFatalError;
             }
             if (result.command != ALStreamCommands.ALStreamFatalError)
             {
-                result.command = (ALStreamCommands)(sbyte)array[0];
-                result.streamID = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(array2, 0));
-                result.chunkSize = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(array3, 0));
+                result.command = (ALStreamCommands)(sbyte)commandByte[0];
+                result.streamID = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(streamIDBytes, 0));
+                result.chunkSize = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(chunkSizeBytes, 0));
             }
             return result;
         }
 
         private bool WriteChunkHeader(ALMuxedChunkHeader header)
         {
-            var aLMuxedChunkHeader = header;
-            aLMuxedChunkHeader.streamID = (uint)IPAddress.HostToNetworkOrder((int)aLMuxedChunkHeader.streamID);
-            aLMuxedChunkHeader.chunkSize = (uint)IPAddress.HostToNetworkOrder((int)aLMuxedChunkHeader.chunkSize);
-            var flag = true;
-            var array = new[]
+            header.streamID = (uint)IPAddress.HostToNetworkOrder((int)header.streamID);
+            header.chunkSize = (uint)IPAddress.HostToNetworkOrder((int)header.chunkSize);
+            var commandByte = new[]
             {
-                (byte)(sbyte)aLMuxedChunkHeader.command
+                (byte)(sbyte)header.command
             };
-            var bytes = BitConverter.GetBytes(aLMuxedChunkHeader.streamID);
-            var bytes2 = BitConverter.GetBytes(aLMuxedChunkHeader.chunkSize);
-            flag = _securityProvider.WriteData(ref array, array.Length);
-            if (flag)
+            var streamIDBytes = BitConverter.GetBytes(header.streamID);
+            var chunkSizeBytes = BitConverter.GetBytes(header.chunkSize);
+            var success = _securityProvider.WriteData(ref commandByte, commandByte.Length);
+            if (success)
             {
-                flag = _securityProvider.WriteData(ref bytes, bytes.Length);
+                success = _securityProvider.WriteData(ref streamIDBytes, streamIDBytes.Length);
             }
-            if (flag)
+            if (success)
             {
-                flag = _securityProvider.WriteData(ref bytes2, bytes2.Length);
+                success = _securityProvider.WriteData(ref chunkSizeBytes, chunkSizeBytes.Length);
             }
-            return flag;
+            return success;
         }
 
         private void _BeginServicingIncomingStream(ALStream stream)
@@ -201,43 +199,43 @@ namespace AutoLoader
 
         private void _ServiceIncomingStream(object theObject)
         {
-            var aLStream = (ALStream)theObject;
-            var streamID = aLStream._StreamID;
+            var stream = (ALStream)theObject;
+            var streamID = stream._StreamID;
             SMLogging.LogV("Service thread for {0} has started...", streamID);
-            var flag = aLStream.Mode == ALStreamMode.ALStreamModeDirect;
-            var array = new byte[4];
-            var array2 = new byte[16384];
-            while (aLStream._DownStream.Read(ref array, 0, 4))
+            var isDirect = stream.Mode == ALStreamMode.ALStreamModeDirect;
+            var lengthBytes = new byte[4];
+            var chunk = new byte[16384];
+            while (stream._DownStream.Read(ref lengthBytes, 0, 4))
             {
-                var num = BitConverter.ToUInt32(array, 0);
-                SMLogging.LogV("^^^ V [{0},{1}] read incoming header: {2}b...", streamID, flag ? "d" : "i", num);
-                if (array2.Length < num)
+                var chunkLength = BitConverter.ToUInt32(lengthBytes, 0);
+                SMLogging.LogV("^^^ V [{0},{1}] read incoming header: {2}b...", streamID, isDirect ? "d" : "i", chunkLength);
+                if (chunk.Length < chunkLength)
                 {
-                    array2 = new byte[num];
+                    chunk = new byte[chunkLength];
                 }
-                if (!aLStream._DownStream.Read(ref array2, 0, (int)num))
+                if (!stream._DownStream.Read(ref chunk, 0, (int)chunkLength))
                 {
-                    SMLogging.Log("^^^ V [{0},{1}] failed to read {2}b chunk data", streamID, flag ? "d" : "i", num);
+                    SMLogging.Log("^^^ V [{0},{1}] failed to read {2}b chunk data", streamID, isDirect ? "d" : "i", chunkLength);
                     break;
                 }
                 _underlyingMediumLock.WaitOne();
-                ALMuxedChunkHeader aLMuxedChunkHeader = default;
-                aLMuxedChunkHeader.command = ALStreamCommands.ALStreamDataPacket;
-                aLMuxedChunkHeader.chunkSize = num;
-                aLMuxedChunkHeader.streamID = streamID;
-                var headerWritten = WriteChunkHeader(aLMuxedChunkHeader);
-                SMLogging.LogV("VVV V [{0},{1}] wrote mux header: [{2}, {3}]", streamID, flag ? "d" : "i", aLMuxedChunkHeader.streamID, aLMuxedChunkHeader.chunkSize);
-                if (!headerWritten || !_WriteToUnderlyingMedium(array2, (int)aLMuxedChunkHeader.chunkSize))
+                ALMuxedChunkHeader header = default;
+                header.command = ALStreamCommands.ALStreamDataPacket;
+                header.chunkSize = chunkLength;
+                header.streamID = streamID;
+                var headerWritten = WriteChunkHeader(header);
+                SMLogging.LogV("VVV V [{0},{1}] wrote mux header: [{2}, {3}]", streamID, isDirect ? "d" : "i", header.streamID, header.chunkSize);
+                if (!headerWritten || !_WriteToUnderlyingMedium(chunk, (int)header.chunkSize))
                 {
-                    SMLogging.Log("VVV V [{0},{1}] write failed", streamID, flag ? "d" : "i", num);
+                    SMLogging.Log("VVV V [{0},{1}] write failed", streamID, isDirect ? "d" : "i", chunkLength);
                     _SelfDestruct();
                     _underlyingMediumLock.Set();
                     return;
                 }
-                SMLogging.LogV("VVV V [{0},{1}] wrote {2}b chunk data", streamID, flag ? "d" : "i", aLMuxedChunkHeader.chunkSize);
+                SMLogging.LogV("VVV V [{0},{1}] wrote {2}b chunk data", streamID, isDirect ? "d" : "i", header.chunkSize);
                 _underlyingMediumLock.Set();
-                aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
-                aLStream._AddRawBytesWritten(ALMuxedChunkHeaderWireSize + aLMuxedChunkHeader.chunkSize);
+                stream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
+                stream._AddRawBytesWritten(ALMuxedChunkHeaderWireSize + header.chunkSize);
             }
             // the caller closed the stream and what it wrote has gone out: tell the peer, unless the
             // close came from the peer (the stream has left the tables) or the muxer is gone
@@ -252,7 +250,7 @@ namespace AutoLoader
             }
             if (closedLocally && !_interrupted)
             {
-                _ServiceDownstream(aLStream, 0);
+                _ServiceDownstream(stream, 0);
             }
             SMLogging.LogV("Service thread for {0} is exiting...", streamID);
         }
@@ -263,54 +261,54 @@ namespace AutoLoader
             {
                 _myStreamIDMin = 0u;
                 _myStreamIDMax = 2147483647u;
-                var aLMuxInitializer = new ALMuxInitializer(uint.MaxValue, _myStreamIDMax);
-                aLMuxInitializer.concurrentStreams = (uint)IPAddress.HostToNetworkOrder((int)aLMuxInitializer.concurrentStreams);
-                aLMuxInitializer.streamIDMax = (uint)IPAddress.HostToNetworkOrder((int)aLMuxInitializer.streamIDMax);
-                if (!_WriteToUnderlyingMedium(_MuxInitializerToByteArray(aLMuxInitializer)))
+                var initializer = new ALMuxInitializer(uint.MaxValue, _myStreamIDMax);
+                initializer.concurrentStreams = (uint)IPAddress.HostToNetworkOrder((int)initializer.concurrentStreams);
+                initializer.streamIDMax = (uint)IPAddress.HostToNetworkOrder((int)initializer.streamIDMax);
+                if (!_WriteToUnderlyingMedium(_MuxInitializerToByteArray(initializer)))
                 {
                     return false;
                 }
                 byte[] bytes;
-                if ((bytes = _ReadFromUnderlyingMedium(Marshal.SizeOf(aLMuxInitializer))) == null)
+                if ((bytes = _ReadFromUnderlyingMedium(Marshal.SizeOf(initializer))) == null)
                 {
                     return false;
                 }
-                aLMuxInitializer = _ByteArrayToMuxInitializer(bytes);
-                aLMuxInitializer.streamIDMax = (uint)IPAddress.NetworkToHostOrder((int)aLMuxInitializer.streamIDMax);
-                aLMuxInitializer.concurrentStreams = (uint)IPAddress.NetworkToHostOrder((int)aLMuxInitializer.concurrentStreams);
-                if (_myStreamIDMax >= aLMuxInitializer.streamIDMax)
+                initializer = _ByteArrayToMuxInitializer(bytes);
+                initializer.streamIDMax = (uint)IPAddress.NetworkToHostOrder((int)initializer.streamIDMax);
+                initializer.concurrentStreams = (uint)IPAddress.NetworkToHostOrder((int)initializer.concurrentStreams);
+                if (_myStreamIDMax >= initializer.streamIDMax)
                 {
-                    SMLogging.Log("Muxer initialization error: slave claimed {0} vs. our max {1}", aLMuxInitializer.streamIDMax, _myStreamIDMax);
+                    SMLogging.Log("Muxer initialization error: slave claimed {0} vs. our max {1}", initializer.streamIDMax, _myStreamIDMax);
                     return false;
                 }
-                SMLogging.Log("Muxer initialized as master: streams {0}-{1}, Slave took {2}-{3}", _myStreamIDMin, _myStreamIDMax, aLMuxInitializer.streamIDMax, uint.MaxValue);
+                SMLogging.Log("Muxer initialized as master: streams {0}-{1}, Slave took {2}-{3}", _myStreamIDMin, _myStreamIDMax, initializer.streamIDMax, uint.MaxValue);
             }
             else
             {
-                var aLMuxInitializer = default(ALMuxInitializer);
+                var initializer = default(ALMuxInitializer);
                 byte[] bytes;
-                if ((bytes = _ReadFromUnderlyingMedium(Marshal.SizeOf(aLMuxInitializer))) == null)
+                if ((bytes = _ReadFromUnderlyingMedium(Marshal.SizeOf(initializer))) == null)
                 {
                     return false;
                 }
-                aLMuxInitializer = _ByteArrayToMuxInitializer(bytes);
-                aLMuxInitializer.streamIDMax = (uint)IPAddress.NetworkToHostOrder((int)aLMuxInitializer.streamIDMax);
-                aLMuxInitializer.concurrentStreams = (uint)IPAddress.NetworkToHostOrder((int)aLMuxInitializer.concurrentStreams);
-                if (aLMuxInitializer.streamIDMax == uint.MaxValue)
+                initializer = _ByteArrayToMuxInitializer(bytes);
+                initializer.streamIDMax = (uint)IPAddress.NetworkToHostOrder((int)initializer.streamIDMax);
+                initializer.concurrentStreams = (uint)IPAddress.NetworkToHostOrder((int)initializer.concurrentStreams);
+                if (initializer.streamIDMax == uint.MaxValue)
                 {
                     SMLogging.Log("Muxer initialization error: master claimed all the stream ids");
                     return false;
                 }
-                var streamIDMax = aLMuxInitializer.streamIDMax;
-                aLMuxInitializer.streamIDMax++;
-                var reply = aLMuxInitializer;
+                var streamIDMax = initializer.streamIDMax;
+                initializer.streamIDMax++;
+                var reply = initializer;
                 reply.streamIDMax = (uint)IPAddress.HostToNetworkOrder((int)reply.streamIDMax);
                 reply.concurrentStreams = (uint)IPAddress.HostToNetworkOrder((int)reply.concurrentStreams);
                 if (!_WriteToUnderlyingMedium(_MuxInitializerToByteArray(reply)))
                 {
                     return false;
                 }
-                _myStreamIDMin = aLMuxInitializer.streamIDMax;
+                _myStreamIDMin = initializer.streamIDMax;
                 _myStreamIDMax = uint.MaxValue;
                 SMLogging.Log("Muxer initialized as slave: master {0}-{1} slave took {2}-{3}", 0, streamIDMax, _myStreamIDMin, _myStreamIDMax);
             }
@@ -321,45 +319,45 @@ namespace AutoLoader
 
         private byte[] _MuxInitializerToByteArray(ALMuxInitializer initializer)
         {
-            var num = Marshal.SizeOf(initializer);
-            var array = new byte[num];
-            var intPtr = Marshal.AllocHGlobal(num);
-            Marshal.StructureToPtr(initializer, intPtr, true);
-            Marshal.Copy(intPtr, array, 0, num);
-            Marshal.FreeHGlobal(intPtr);
-            return array;
+            var size = Marshal.SizeOf(initializer);
+            var bytes = new byte[size];
+            var pointer = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr(initializer, pointer, true);
+            Marshal.Copy(pointer, bytes, 0, size);
+            Marshal.FreeHGlobal(pointer);
+            return bytes;
         }
 
         private ALMuxInitializer _ByteArrayToMuxInitializer(byte[] bytes)
         {
             var structure = default(ALMuxInitializer);
-            var num = Marshal.SizeOf(structure);
-            var intPtr = Marshal.AllocHGlobal(num);
-            Marshal.Copy(bytes, 0, intPtr, num);
-            structure = (ALMuxInitializer)Marshal.PtrToStructure(intPtr, structure.GetType());
-            Marshal.FreeHGlobal(intPtr);
+            var size = Marshal.SizeOf(structure);
+            var pointer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(bytes, 0, pointer, size);
+            structure = (ALMuxInitializer)Marshal.PtrToStructure(pointer, structure.GetType());
+            Marshal.FreeHGlobal(pointer);
             return structure;
         }
 
         private byte[] _MuxHeaderToByteArray(ALMuxedChunkHeader header)
         {
-            var num = Marshal.SizeOf(header);
-            var array = new byte[num];
-            var intPtr = Marshal.AllocHGlobal(num);
-            Marshal.StructureToPtr(header, intPtr, true);
-            Marshal.Copy(intPtr, array, 0, num);
-            Marshal.FreeHGlobal(intPtr);
-            return array;
+            var size = Marshal.SizeOf(header);
+            var bytes = new byte[size];
+            var pointer = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr(header, pointer, true);
+            Marshal.Copy(pointer, bytes, 0, size);
+            Marshal.FreeHGlobal(pointer);
+            return bytes;
         }
 
         private ALMuxedChunkHeader _ByteArrayToMuxHeader(byte[] bytes)
         {
             var structure = default(ALMuxedChunkHeader);
-            var num = Marshal.SizeOf(structure);
-            var intPtr = Marshal.AllocHGlobal(num);
-            Marshal.Copy(bytes, 0, intPtr, num);
-            structure = (ALMuxedChunkHeader)Marshal.PtrToStructure(intPtr, structure.GetType());
-            Marshal.FreeHGlobal(intPtr);
+            var size = Marshal.SizeOf(structure);
+            var pointer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(bytes, 0, pointer, size);
+            structure = (ALMuxedChunkHeader)Marshal.PtrToStructure(pointer, structure.GetType());
+            Marshal.FreeHGlobal(pointer);
             return structure;
         }
 
@@ -375,37 +373,37 @@ namespace AutoLoader
 
         private byte[] _ReadFromUnderlyingMedium(int length)
         {
-            var array = new byte[length];
-            return _securityProvider.ReadData(ref array, length) ? array : null;
+            var bytes = new byte[length];
+            return _securityProvider.ReadData(ref bytes, length) ? bytes : null;
         }
 
         public ALStream NewStreamWithName(string name)
         {
-            ALStream aLStream = null;
+            ALStream stream = null;
             lock (_downStreamsByID)
             {
-                long num = -1L;
-                for (var num2 = _myStreamIDNext; num2 < _myStreamIDMax; num2++)
+                long streamID = -1L;
+                for (var candidateID = _myStreamIDNext; candidateID < _myStreamIDMax; candidateID++)
                 {
-                    if (_downStreamsByID.ContainsKey(num2))
+                    if (_downStreamsByID.ContainsKey(candidateID))
                     {
                         continue;
                     }
-                    num = num2;
+                    streamID = candidateID;
                     break;
                 }
                 _myStreamIDNext = (_myStreamIDNext == _myStreamIDMax) ? _myStreamIDMin : (_myStreamIDNext + 1);
-                if (num == -1)
+                if (streamID == -1)
                 {
                     SMLogging.Log("AutoLoader is out of stream ids");
                     return null;
                 }
-                SMLogging.LogV("Reserved new locally-initiated stream {0}", num);
-                aLStream = new ALStream((uint)num, name);
-                _downStreamsByID[(uint)num] = aLStream;
+                SMLogging.LogV("Reserved new locally-initiated stream {0}", streamID);
+                stream = new ALStream((uint)streamID, name);
+                _downStreamsByID[(uint)streamID] = stream;
             }
-            _BeginServicingIncomingStream(aLStream);
-            return aLStream;
+            _BeginServicingIncomingStream(stream);
+            return stream;
         }
 
         public void RemoveStream(ALStream stream)
@@ -434,27 +432,27 @@ namespace AutoLoader
             }
             lock (_upStreamsByID)
             {
-                foreach (uint item in _upStreamsByID.Keys)
+                foreach (uint streamID in _upStreamsByID.Keys)
                 {
-                    SMLogging.LogV("Preemptively closing (up): {0}", item);
-                    var aLStream = _upStreamsByID[item];
-                    aLStream._DownStream._CloseRead();
-                    aLStream._DownStream.Close();
-                    aLStream._UpStream._CloseRead();
-                    aLStream._UpStream.Close();
+                    SMLogging.LogV("Preemptively closing (up): {0}", streamID);
+                    var stream = _upStreamsByID[streamID];
+                    stream._DownStream._CloseRead();
+                    stream._DownStream.Close();
+                    stream._UpStream._CloseRead();
+                    stream._UpStream.Close();
                 }
                 _upStreamsByID.Clear();
             }
             lock (_downStreamsByID)
             {
-                foreach (var item2 in _downStreamsByID.Keys)
+                foreach (var streamID in _downStreamsByID.Keys)
                 {
-                    SMLogging.LogV("Preemptively closing (down): {0}", item2);
-                    var aLStream2 = _downStreamsByID[item2];
-                    aLStream2._DownStream._CloseRead();
-                    aLStream2._DownStream.Close();
-                    aLStream2._UpStream._CloseRead();
-                    aLStream2._UpStream.Close();
+                    SMLogging.LogV("Preemptively closing (down): {0}", streamID);
+                    var stream = _downStreamsByID[streamID];
+                    stream._DownStream._CloseRead();
+                    stream._DownStream.Close();
+                    stream._UpStream._CloseRead();
+                    stream._UpStream.Close();
                 }
                 _downStreamsByID.Clear();
             }
@@ -465,18 +463,18 @@ namespace AutoLoader
         {
             var streamID = header.streamID;
             var isDownward = false;
-            var aLStream = _GetStreamWithID(header.streamID, out isDownward);
-            var flag = (aLStream != null) && (aLStream.Mode == ALStreamMode.ALStreamModeDirect);
+            var stream = _GetStreamWithID(header.streamID, out isDownward);
+            var isDirect = (stream != null) && (stream.Mode == ALStreamMode.ALStreamModeDirect);
             if (header.command == ALStreamCommands.ALStreamRemoteClose)
             {
-                if (aLStream == null)
+                if (stream == null)
                 {
-                    SMLogging.Log("^^^ X [{0},{1}] unknown stream", header.streamID, (aLStream == null) ? "?" : (flag ? "d" : "i"));
+                    SMLogging.Log("^^^ X [{0},{1}] unknown stream", header.streamID, (stream == null) ? "?" : (isDirect ? "d" : "i"));
                     _SelfDestruct();
                     return;
                 }
-                ALStreamMuxerStreamClosingEvent?.Invoke(this, aLStream);
-                SMLogging.LogV("^^^ X [{0},{1}] {2} stream closing", header.streamID, flag ? "d" : "i", isDownward ? "outgoing" : "incoming");
+                ALStreamMuxerStreamClosingEvent?.Invoke(this, stream);
+                SMLogging.LogV("^^^ X [{0},{1}] {2} stream closing", header.streamID, isDirect ? "d" : "i", isDownward ? "outgoing" : "incoming");
                 lock (_upStreamsByID)
                 {
                     if (_upStreamsByID.ContainsKey(streamID))
@@ -492,12 +490,12 @@ namespace AutoLoader
                     }
                 }
                 // closed only after leaving the tables, so the stream's service thread sends no close back
-                aLStream._UpStream.Close();
-                aLStream._DownStream.Close();
-                aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
+                stream._UpStream.Close();
+                stream._DownStream.Close();
+                stream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
                 return;
             }
-            if (aLStream == null)
+            if (stream == null)
             {
                 if (header.streamID >= _myStreamIDMin && header.streamID <= _myStreamIDMax)
                 {
@@ -505,53 +503,53 @@ namespace AutoLoader
                     _SelfDestruct();
                     return;
                 }
-                aLStream = new ALStream(header.streamID, "Incoming stream");
+                stream = new ALStream(header.streamID, "Incoming stream");
                 lock (_upStreamsByID)
                 {
-                    _upStreamsByID[header.streamID] = aLStream;
+                    _upStreamsByID[header.streamID] = stream;
                 }
-                SMLogging.LogV("^^^ * [{0},{1}] new incoming stream", header.streamID, flag ? "d" : "i");
-                _BeginServicingIncomingStream(aLStream);
-                ALStreamMuxerNewIncomingStreamEvent?.Invoke(this, aLStream);
+                SMLogging.LogV("^^^ * [{0},{1}] new incoming stream", header.streamID, isDirect ? "d" : "i");
+                _BeginServicingIncomingStream(stream);
+                ALStreamMuxerNewIncomingStreamEvent?.Invoke(this, stream);
             }
-            uint num;
-            for (var i = 0u; i < header.chunkSize; i += num)
+            uint readSize;
+            for (var i = 0u; i < header.chunkSize; i += readSize)
             {
-                num = ((header.chunkSize - i) > _upBufferSize) ? _upBufferSize : (header.chunkSize - i);
-                byte[] array;
-                if ((array = _ReadFromUnderlyingMedium((int)num)) == null)
+                readSize = ((header.chunkSize - i) > _upBufferSize) ? _upBufferSize : (header.chunkSize - i);
+                byte[] data;
+                if ((data = _ReadFromUnderlyingMedium((int)readSize)) == null)
                 {
-                    SMLogging.Log("^^^ V [{0},{1}] Fail (upstream)", header.streamID, flag ? "d" : "i");
+                    SMLogging.Log("^^^ V [{0},{1}] Fail (upstream)", header.streamID, isDirect ? "d" : "i");
                     _SelfDestruct();
                     return;
                 }
-                SMLogging.LogV("^^^ V [{0},{1}] read {2}b of {3}b chunk data", header.streamID, flag ? "d" : "i", num, header.chunkSize);
-                aLStream._UpStream.Write(ref array, 0, (int)num);
-                SMLogging.LogV("^^^ ^ [{0},{1}] wrote {2}b of {3}b chunk data", header.streamID, flag ? "d" : "i", num, header.chunkSize);
+                SMLogging.LogV("^^^ V [{0},{1}] read {2}b of {3}b chunk data", header.streamID, isDirect ? "d" : "i", readSize, header.chunkSize);
+                stream._UpStream.Write(ref data, 0, (int)readSize);
+                SMLogging.LogV("^^^ ^ [{0},{1}] wrote {2}b of {3}b chunk data", header.streamID, isDirect ? "d" : "i", readSize, header.chunkSize);
             }
-            aLStream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
-            aLStream._AddRawBytesRead(header.chunkSize);
+            stream._AddMuxerOverheadBytes(ALMuxedChunkHeaderWireSize);
+            stream._AddRawBytesRead(header.chunkSize);
         }
 
         private void _ServiceDownstream(ALStream stream, uint header)
         {
             var streamID = stream._StreamID;
-            var num = 0;
-            var flag = stream.Mode == ALStreamMode.ALStreamModeDirect;
-            SMLogging.Log("VVV ^ [{0},{1}] reading for downstream", streamID, flag ? "d" : "i");
-            ALMuxedChunkHeader aLMuxedChunkHeader;
-            int num2;
-            byte[] array;
-            if (num == 0)
+            var bytesRead = 0;
+            var isDirect = stream.Mode == ALStreamMode.ALStreamModeDirect;
+            SMLogging.Log("VVV ^ [{0},{1}] reading for downstream", streamID, isDirect ? "d" : "i");
+            ALMuxedChunkHeader chunkHeader;
+            int headerSize;
+            byte[] headerBytes;
+            if (bytesRead == 0)
             {
-                SMLogging.Log("VVV X [{0},{1}] stream closed locally", streamID, flag ? "d" : "i");
-                var aLMuxedChunkHeader2 = default(ALMuxedChunkHeader);
-                aLMuxedChunkHeader2.streamID = streamID;
-                aLMuxedChunkHeader2.command = ALStreamCommands.ALStreamRemoteClose;
+                SMLogging.Log("VVV X [{0},{1}] stream closed locally", streamID, isDirect ? "d" : "i");
+                var closeHeader = default(ALMuxedChunkHeader);
+                closeHeader.streamID = streamID;
+                closeHeader.command = ALStreamCommands.ALStreamRemoteClose;
                 _underlyingMediumLock.WaitOne();
-                if (!WriteChunkHeader(aLMuxedChunkHeader2))
+                if (!WriteChunkHeader(closeHeader))
                 {
-                    SMLogging.Log("VVV X [{0},{1}] failed to close stream", streamID, flag ? "d" : "i");
+                    SMLogging.Log("VVV X [{0},{1}] failed to close stream", streamID, isDirect ? "d" : "i");
                     _SelfDestruct();
                     _underlyingMediumLock.Set();
                     return;
@@ -566,73 +564,73 @@ namespace AutoLoader
                     _upStreamsByID.Remove(streamID);
                 }
             }
-            else if (num == -1)
+            else if (bytesRead == -1)
             {
-                if (flag)
+                if (isDirect)
                 {
                     SMLogging.Log("EAGAIN");
                     return;
                 }
-                SMLogging.Log("VVV ^ [{0},{1}] failed", streamID, flag ? "d" : "i");
+                SMLogging.Log("VVV ^ [{0},{1}] failed", streamID, isDirect ? "d" : "i");
                 _SelfDestruct();
             }
             else
             {
-                SMLogging.Log("VVV ^ [{0},{1}] read {2}b", streamID, flag ? "d" : "i", num);
-                if (flag)
+                SMLogging.Log("VVV ^ [{0},{1}] read {2}b", streamID, isDirect ? "d" : "i", bytesRead);
+                if (isDirect)
                 {
-                    header = (uint)num;
+                    header = (uint)bytesRead;
                 }
                 else
                 {
                     if (header > _downBufferSize)
                     {
-                        var num3 = header * 2u;
-                        _downBuffer = new byte[num3];
-                        _downBufferSize = num3;
-                        SMLogging.Log("Reallocated downBuffer to {0}", num3);
+                        var newSize = header * 2u;
+                        _downBuffer = new byte[newSize];
+                        _downBufferSize = newSize;
+                        SMLogging.Log("Reallocated downBuffer to {0}", newSize);
                     }
                     if ((_downBuffer = _ReadFromUnderlyingMedium((int)header)) == null)
                     {
-                        SMLogging.Log("VVV ^ [{0},{1}] {2} reading {3} specified by stream header", streamID, flag ? "d" : "i", num, header);
+                        SMLogging.Log("VVV ^ [{0},{1}] {2} reading {3} specified by stream header", streamID, isDirect ? "d" : "i", bytesRead, header);
                     }
                 }
-                aLMuxedChunkHeader = default(ALMuxedChunkHeader);
-                aLMuxedChunkHeader.chunkSize = header;
-                aLMuxedChunkHeader.streamID = streamID;
-                num2 = Marshal.SizeOf(aLMuxedChunkHeader);
-                array = _MuxHeaderToByteArray(aLMuxedChunkHeader);
-                if (!_WriteToUnderlyingMedium(array))
+                chunkHeader = default(ALMuxedChunkHeader);
+                chunkHeader.chunkSize = header;
+                chunkHeader.streamID = streamID;
+                headerSize = Marshal.SizeOf(chunkHeader);
+                headerBytes = _MuxHeaderToByteArray(chunkHeader);
+                if (!_WriteToUnderlyingMedium(headerBytes))
                 {
-                    SMLogging.Log("VVV V [{0},{1}] failed to write mux header to underlying medium", streamID, flag ? "d" : "i");
+                    SMLogging.Log("VVV V [{0},{1}] failed to write mux header to underlying medium", streamID, isDirect ? "d" : "i");
                     _SelfDestruct();
                     return;
                 }
-                SMLogging.Log("VVV V [{0},{1}] wrote mux header: [{2},{3}]", streamID, flag ? "d" : "i", aLMuxedChunkHeader.streamID, aLMuxedChunkHeader.chunkSize);
-                if (!_WriteToUnderlyingMedium(_downBuffer, (int)aLMuxedChunkHeader.chunkSize))
+                SMLogging.Log("VVV V [{0},{1}] wrote mux header: [{2},{3}]", streamID, isDirect ? "d" : "i", chunkHeader.streamID, chunkHeader.chunkSize);
+                if (!_WriteToUnderlyingMedium(_downBuffer, (int)chunkHeader.chunkSize))
                 {
-                    SMLogging.Log("VVV V [{0},{1}] write failed", streamID, flag ? "d" : "i");
+                    SMLogging.Log("VVV V [{0},{1}] write failed", streamID, isDirect ? "d" : "i");
                     _SelfDestruct();
                     return;
                 }
-                SMLogging.Log("VVV V [{0},{1}] wrote {2}b chunk data", streamID, flag ? "d" : "i", aLMuxedChunkHeader.chunkSize);
-                stream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(aLMuxedChunkHeader));
-                stream._AddRawBytesWritten((ulong)num2 + aLMuxedChunkHeader.chunkSize);
+                SMLogging.Log("VVV V [{0},{1}] wrote {2}b chunk data", streamID, isDirect ? "d" : "i", chunkHeader.chunkSize);
+                stream._AddMuxerOverheadBytes((ulong)Marshal.SizeOf(chunkHeader));
+                stream._AddRawBytesWritten((ulong)headerSize + chunkHeader.chunkSize);
             }
         }
 
         private ALStream _GetStreamWithID(uint streamID, out bool isDownward)
         {
-            ALStream aLStream = null;
+            ALStream stream = null;
             isDownward = false;
             lock (_downStreamsByID)
             {
                 if (_downStreamsByID.ContainsKey(streamID))
                 {
-                    aLStream = _downStreamsByID[streamID];
+                    stream = _downStreamsByID[streamID];
                 }
             }
-            if (aLStream != null)
+            if (stream != null)
             {
                 isDownward = true;
             }
@@ -642,11 +640,11 @@ namespace AutoLoader
                 {
                     if (_upStreamsByID.ContainsKey(streamID))
                     {
-                        aLStream = _upStreamsByID[streamID];
+                        stream = _upStreamsByID[streamID];
                     }
                 }
             }
-            return aLStream;
+            return stream;
         }
     }
 }
