@@ -366,7 +366,7 @@ namespace AutoLoader
 
             if (packet.controlCommandID == (uint)ALStreamControlCommand.ALStreamControlBenchmarkCommand)
             {
-                _sample = (Double)((double)(packet.commandPayloadSize) / 1024.0 / 1024.0 / ((double)((TimeSpan)(DateTime.Now - commandReceivedAt)).TotalSeconds));
+                _sample = packet.commandPayloadSize / 1024.0 / 1024.0 / (DateTime.Now - commandReceivedAt).TotalSeconds;
             }
 
             return true;
@@ -459,7 +459,7 @@ namespace AutoLoader
 
         private double _SecondsSinceLastActivity()
         {
-            return (double)((TimeSpan)(DateTime.Now - _lastTickle)).TotalSeconds;
+            return (DateTime.Now - _lastTickle).TotalSeconds;
         }
 
         private void _OpenPayloadChannel(object obj)

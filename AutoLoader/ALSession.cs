@@ -14,7 +14,7 @@ namespace AutoLoader
 {
     public class ALSession
     {
-        public delegate bool ALSessionShouldAcceptPeerCertificatesHandler(ALSession sslProvider, X509Certificate[] localCertificates, X509Certificate[] peerCertificates);
+        public delegate bool ALSessionShouldAcceptPeerCertificatesHandler(ALSession session, X509Certificate[] localCertificates, X509Certificate[] peerCertificates);
         public event ALSessionShouldAcceptPeerCertificatesHandler ALSessionShouldAcceptPeerCertificatesEvent;
         public delegate void ALSessionIsActiveHandler(ALSession session);
         public event ALSessionIsActiveHandler ALSessionIsActiveEvent;
