@@ -117,7 +117,7 @@ namespace GalteLor
 		/// <summary>
 		/// Releases the tables and the children, subfolders and rows.
 		/// </summary>
-		protected unsafe void aax()
+		protected unsafe void ReleaseTablesAndChildren()
 		{
 			if ( this.subcontainers != null )
 			{

@@ -72,7 +72,7 @@ namespace GalteLor
 
 		private void DisposeContainer()
 		{
-			this.aax();
+			this.ReleaseTablesAndChildren();
 		}
 
 		public string GetContainerName()
@@ -370,11 +370,11 @@ namespace GalteLor
 
 
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose( [MarshalAs( UnmanagedType.U1 )] bool A_0 )
+		protected override void Dispose( [MarshalAs( UnmanagedType.U1 )] bool disposing )
 		{
-			// Both paths run aax before the base dispose, and finally makes sure the base is
-			// released even if aax throws.
-			if ( A_0 )
+			// Both paths run ReleaseTablesAndChildren before the base dispose, and finally makes
+			// sure the base is released even if it throws.
+			if ( disposing )
 			{
 				try
 				{
@@ -389,7 +389,7 @@ namespace GalteLor
 			{
 				try
 				{
-					this.aax();
+					this.ReleaseTablesAndChildren();
 				}
 				finally
 				{

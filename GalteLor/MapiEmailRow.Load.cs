@@ -229,7 +229,7 @@ namespace GalteLor
 			openAttachmentStruct = default( msg_attachment_t );
 		}
 
-		private unsafe void _Dispose_MANAGED_OBJECT_1()
+		private unsafe void ReleaseMessage()
 		{
 			CloseAttachment();
 			if ( lpMessageObj != null )

@@ -99,11 +99,11 @@ namespace GalteLor
 
 
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			// On explicit disposal, _Dispose runs and the base is always disposed in the finally;
-			// on finalization, only the managed-object cleanup runs before the base.
-			if (A_0)
+			// on finalization, only ReleaseMessage runs before the base.
+			if (disposing)
 			{
 				try
 				{
@@ -118,7 +118,7 @@ namespace GalteLor
 			{
 				try
 				{
-					_Dispose_MANAGED_OBJECT_1();
+					ReleaseMessage();
 				}
 				finally
 				{
@@ -128,7 +128,7 @@ namespace GalteLor
 		}
 		private void _Dispose()
 		{
-			_Dispose_MANAGED_OBJECT_1();
+			ReleaseMessage();
 		}
 
 		/// <summary>
