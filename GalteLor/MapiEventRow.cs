@@ -76,64 +76,54 @@ namespace GalteLor
 				// the title, so LoadTitle must succeed before them.
 				if (!LoadEventContainer(parent, row))
 				{
-					object[] array = new object[1] { NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row because LoadEventContainer failed: {0}", array);
+					Logging.Log("Dropping event row because LoadEventContainer failed: {0}", NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadTitle())
 				{
-					object[] array2 = new object[1] { NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row because LoadTitle failed: {0}", array2);
+					Logging.Log("Dropping event row because LoadTitle failed: {0}", NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadLocation())
 				{
 					// GetLastError is read right after the failing step so no later native call
 					// overwrites it.
-					object[] array3 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadLocation failed: {1}", array3);
+					Logging.Log("Dropping event row '{0}' because LoadLocation failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadIsAllDay())
 				{
-					object[] array4 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadIsAllDay failed: {1}", array4);
+					Logging.Log("Dropping event row '{0}' because LoadIsAllDay failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadIsBusy())
 				{
-					object[] array5 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadIsBusy failed: {1}", array5);
+					Logging.Log("Dropping event row '{0}' because LoadIsBusy failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadStartAndEndTime())
 				{
-					object[] array6 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadStartAndEndTime failed: {1}", array6);
+					Logging.Log("Dropping event row '{0}' because LoadStartAndEndTime failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadRecurrence())
 				{
-					object[] array7 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadRecurrence failed: {1}", array7);
+					Logging.Log("Dropping event row '{0}' because LoadRecurrence failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadReminders())
 				{
-					object[] array8 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadReminders failed: {1}", array8);
+					Logging.Log("Dropping event row '{0}' because LoadReminders failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadAttendees())
 				{
-					object[] array9 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadAttendees failed: {1}", array9);
+					Logging.Log("Dropping event row '{0}' because LoadAttendees failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else if (!LoadBody())
 				{
-					object[] array10 = new object[2] { title, NativeMethods.GetLastError() };
-					Logging.Log("Dropping event row '{0}' because LoadBody failed: {1}", array10);
+					Logging.Log("Dropping event row '{0}' because LoadBody failed: {1}", title, NativeMethods.GetLastError());
 					result = false;
 				}
 				else
@@ -144,8 +134,7 @@ namespace GalteLor
 			}
 			catch (Exception ex)
 			{
-				object[] array11 = new object[1] { ex.Message };
-				Logging.Log("Exception adding event row: {0}", array11);
+				Logging.Log("Exception adding event row: {0}", ex.Message);
 				return false;
 			}
 		}
@@ -212,10 +201,8 @@ namespace GalteLor
 
 		public override string ToString()
 		{
-			string text = title;
-			string result = $"Event Title: {text}\n";
-			string text2 = location;
-			result += $"Location Name: {text2}\n";
+			string result = $"Event Title: {title}\n";
+			result += $"Location Name: {location}\n";
 			// All-day events print no start or end time, even though both were loaded.
 			if (allDay)
 			{
@@ -223,10 +210,8 @@ namespace GalteLor
 			}
 			else
 			{
-				string text3 = startTimeUTC;
-				result += $"Start Time UTC: {text3}\n";
-				string text4 = endTimeUTC;
-				result += $"End Time UTC: {text4}\n";
+				result += $"Start Time UTC: {startTimeUTC}\n";
+				result += $"End Time UTC: {endTimeUTC}\n";
 			}
 			if (recurs)
 			{
@@ -239,8 +224,7 @@ namespace GalteLor
 				{
 					result += "Event has audio alarm\n";
 				}
-				string text5 = reminderTime;
-				result += $"Reminder Time UTC: {text5},\n";
+				result += $"Reminder Time UTC: {reminderTime},\n";
 			}
 			return result;
 		}
@@ -311,14 +295,14 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadStartAndEndTime()
 		{
-			MapiProperty mapiProperty = PropertyForKey(0x820D0040u);
-			MapiProperty mapiProperty2 = PropertyForKey(0x820E0040u);
+			MapiProperty startProp = PropertyForKey(0x820D0040u);
+			MapiProperty endProp = PropertyForKey(0x820E0040u);
 			// Unlike the optional properties, start and end are both required; if either is
 			// missing the row is dropped.
-			if (mapiProperty != null && mapiProperty2 != null)
+			if (startProp != null && endProp != null)
 			{
-				startTimeUTC = mapiProperty.AsString();
-				endTimeUTC = mapiProperty2.AsString();
+				startTimeUTC = startProp.AsString();
+				endTimeUTC = endProp.AsString();
 				return true;
 			}
 			return false;
@@ -348,23 +332,23 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadReminders()
 		{
-			MapiProperty mapiProperty = PropertyForKey(0x8503000Bu);
-			if (mapiProperty != null && mapiProperty.AsBool())
+			MapiProperty reminderProp = PropertyForKey(0x8503000Bu);
+			if (reminderProp != null && reminderProp.AsBool())
 			{
 				// A reminder flag without this time property fails the whole row, while a missing
 				// or false reminder flag leaves hasReminder false and still succeeds.
-				MapiProperty mapiProperty2 = PropertyForKey(2237661248u);
-				if (mapiProperty2 == null)
+				MapiProperty reminderTimeProp = PropertyForKey(2237661248u);
+				if (reminderTimeProp == null)
 				{
 					return false;
 				}
-				MapiProperty mapiProperty3 = PropertyForKey(2233335819u);
-				MapiProperty mapiProperty4 = PropertyForKey(2233204747u);
-				// The sound flag defaults to true; it becomes false only when the property read at
-				// 346 is present and true and the property read at 345 is present and false.
-				if (mapiProperty4 != null && mapiProperty4.AsBool())
+				MapiProperty playSoundProp = PropertyForKey(2233335819u);
+				MapiProperty overrideProp = PropertyForKey(2233204747u);
+				// The sound flag defaults to true; it becomes false only when the override property
+				// is present and true and the play-sound property is present and false.
+				if (overrideProp != null && overrideProp.AsBool())
 				{
-					if (mapiProperty3 != null && !mapiProperty3.AsBool())
+					if (playSoundProp != null && !playSoundProp.AsBool())
 					{
 						playSoundForReminder = false;
 					}
@@ -377,7 +361,7 @@ namespace GalteLor
 				{
 					playSoundForReminder = true;
 				}
-				reminderTime = mapiProperty2.AsString();
+				reminderTime = reminderTimeProp.AsString();
 				hasReminder = true;
 			}
 			return true;
@@ -385,28 +369,28 @@ namespace GalteLor
 
 		private EventAttendee RowToAttendee(MapiRow row)
 		{
-			MapiProperty mapiProperty = row.PropertyForKey(805371935u);
-			MapiProperty mapiProperty2 = row.PropertyForKey(805503007u);
+			MapiProperty nameProp = row.PropertyForKey(805371935u);
+			MapiProperty emailProp = row.PropertyForKey(805503007u);
 			EventAttendee eventAttendee = new EventAttendee();
 			// A recipient row with neither a display name nor an address yields null instead of an
 			// empty attendee.
-			if (mapiProperty == null && mapiProperty2 == null)
+			if (nameProp == null && emailProp == null)
 			{
 				return null;
 			}
-			if (mapiProperty != null)
+			if (nameProp != null)
 			{
-				eventAttendee.name = mapiProperty.AsString();
+				eventAttendee.name = nameProp.AsString();
 			}
-			if (mapiProperty2 != null)
+			if (emailProp != null)
 			{
 				// An attendee whose display name equals its address keeps only the address, so the
 				// name is cleared to an empty string rather than repeated.
-				if (mapiProperty2.AsString().Equals(eventAttendee.name))
+				if (emailProp.AsString().Equals(eventAttendee.name))
 				{
 					eventAttendee.name = "";
 				}
-				eventAttendee.email = mapiProperty2.AsString();
+				eventAttendee.email = emailProp.AsString();
 			}
 			return eventAttendee;
 		}
