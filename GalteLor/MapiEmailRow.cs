@@ -138,9 +138,9 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Init(MapiContainer parent, MapiRow row)
 		{
-			// Property 0x0FFF0102 is requested from the source row before its property set is
-			// shared with this row.
-			row.PropertyForKey(0x0FFF0102u);
+			// PR_ENTRYID is requested from the source row before its property set is shared with
+			// this row.
+			row.PropertyForKey(PR_ENTRYID);
 
 			// The base class clones the data row from the parent.
 			this.properties = row.properties;
@@ -173,12 +173,11 @@ namespace GalteLor
 			if (emlSized)
 				return emlLength;
 
-			var emlLen = EMLStream._LengthForConvertedMessage(this);
-			emlLength = emlLen;
+			emlLength = EMLStream._LengthForConvertedMessage(this);
 			emlSized = true;
 
 
-			return emlLen;
+			return emlLength;
 		}
 		/// <summary>
 		/// Return the struct that contains the message attachment metadata
@@ -293,7 +292,6 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadMessageParts()
 		{
-			var retval = true;
 			var isMP = 0;
 			var attProp = PropertyForKey(0x0E1B000Bu);
 			var htmlProp = PropertyForKey(0x10130102u);
@@ -319,7 +317,7 @@ namespace GalteLor
 				havePlainTextSection = true;
 				isMP++;
 			}
-			if (attProp != null && attProp.AsBool().Equals(retval))
+			if (attProp != null && attProp.AsBool())
 			{
 				hasAttachments = true;
 				isMP++;
@@ -346,47 +344,46 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadToField()
 		{
-			var tret = PropertyForKey(0x0E04001Fu);
-			if (tret == null)
+			var toProp = PropertyForKey(0x0E04001Fu);
+			if (toProp == null)
 				return LoadToFromRecipientTable();
 
-			toField = tret.AsString();
+			toField = toProp.AsString();
 			return true;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadFromField()
 		{
-			MapiProperty prop1 = PropertyForKey(0x0065001Fu);
-			MapiProperty prop2 = PropertyForKey(0x0042001Fu);
-			MapiProperty prop3 = PropertyForKey(0x0C1F001Fu);
+			MapiProperty addressProp = PropertyForKey(0x0065001Fu);
+			MapiProperty nameProp = PropertyForKey(0x0042001Fu);
+			MapiProperty senderAddressProp = PropertyForKey(0x0C1F001Fu);
 			// With a display name, the sender is "Name <address>", using property 0x0065001F first
 			// and falling back to 0x0C1F001F; with neither address it is the name alone, and with
 			// no sender property at all it stays null.
-			if (prop2 != null)
+			if (nameProp != null)
 			{
-				if (prop1 != null)
-					fromField = prop2.AsString() + " <" + prop1.AsString() + ">";
-				else if (prop3 != null)
-					fromField = prop2.AsString() + " <" + prop3.AsString() + ">";
+				if (addressProp != null)
+					fromField = nameProp.AsString() + " <" + addressProp.AsString() + ">";
+				else if (senderAddressProp != null)
+					fromField = nameProp.AsString() + " <" + senderAddressProp.AsString() + ">";
 				else
-					fromField = prop2.AsString();
+					fromField = nameProp.AsString();
 			}
-			else if (prop1 != null)
-				fromField = prop1.AsString();
-			else if (prop3 != null)
-				fromField = prop3.AsString();
+			else if (addressProp != null)
+				fromField = addressProp.AsString();
+			else if (senderAddressProp != null)
+				fromField = senderAddressProp.AsString();
 			return true;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadCCField()
 		{
-			var prop1 = PropertyForKey(0x0E03001Fu);
-			var prop2 = PropertyForKey(0x0E02001Fu);
-			if (prop1 != null)
+			var ccProp = PropertyForKey(0x0E03001Fu);
+			if (ccProp != null)
 			{
-				var strProp = prop1.AsString();
+				var strProp = ccProp.AsString();
 				// An empty string leaves the field null rather than empty.
 				if (!strProp.Equals(""))
 					ccField = strProp;
@@ -397,10 +394,10 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadBCCField()
 		{
-			var prop1 = PropertyForKey(0x0E02001Fu);
-			if (prop1 != null)
+			var bccProp = PropertyForKey(0x0E02001Fu);
+			if (bccProp != null)
 			{
-				var strProp = prop1.AsString();
+				var strProp = bccProp.AsString();
 				if (!strProp.Equals(""))
 					bccField = strProp;
 			}
@@ -410,34 +407,34 @@ namespace GalteLor
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadSubjectField()
 		{
-			var prop1 = PropertyForKey(0x0E1D001Fu);
-			if (prop1 == null)
+			var subjectProp = PropertyForKey(0x0E1D001Fu);
+			if (subjectProp == null)
 			{
 				// Without 0x0E1D001F the subject is built from 0x003D001F followed by 0x0037001F;
 				// if either is absent the row fails to load.
-				var prop2 = PropertyForKey(0x003D001Fu);
-				prop1 = PropertyForKey(0x0037001Fu);
-				if (prop2 != null && prop1 != null)
-					subjectField = prop2.AsString() + prop1.AsString();
+				var prefixProp = PropertyForKey(0x003D001Fu);
+				subjectProp = PropertyForKey(0x0037001Fu);
+				if (prefixProp != null && subjectProp != null)
+					subjectField = prefixProp.AsString() + subjectProp.AsString();
 				else
 					return false;
 			}
 			else
-				subjectField = prop1.AsString();
+				subjectField = subjectProp.AsString();
 			return true;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadMessageEncoding()
 		{
-			var prop1 = PropertyForKey(0x3FDE0003u);
-			if (prop1 == null)
+			var codepageProp = PropertyForKey(0x3FDE0003u);
+			if (codepageProp == null)
 			{
 				// Without a codepage property, the body is assumed to be UTF-8.
 				bodyCodepageID = Encoding.UTF8.CodePage;
 				return true;
 			}
-			bodyCodepageID = prop1.AsInt();
+			bodyCodepageID = codepageProp.AsInt();
 			return true;
 
 		}
