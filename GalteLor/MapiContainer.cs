@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using SMUtilities;
-using Logging = SMUtilities.SMLogging;
 namespace GalteLor
 {
 	public partial class MapiContainer : MapiRow
@@ -359,7 +358,7 @@ namespace GalteLor
 				}
 				catch ( Exception e )
 				{
-					Logging.Log( "Exception in EntryIdsEqual: {0}", e );
+					SMLogging.Log( "Exception in EntryIdsEqual: {0}", e );
 					return ( false );
 				}
 			}

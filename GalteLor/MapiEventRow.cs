@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using SMUtilities;
-using Logging = SMUtilities.SMLogging;
-using NativeMethods = SMNativeUtils.SMNativeUtilities;
+using SMNativeUtils;
 
 namespace GalteLor
 {
@@ -76,54 +75,54 @@ namespace GalteLor
 				// the title, so LoadTitle must succeed before them.
 				if (!LoadEventContainer(parent, row))
 				{
-					Logging.Log("Dropping event row because LoadEventContainer failed: {0}", NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row because LoadEventContainer failed: {0}", SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadTitle())
 				{
-					Logging.Log("Dropping event row because LoadTitle failed: {0}", NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row because LoadTitle failed: {0}", SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadLocation())
 				{
 					// GetLastError is read right after the failing step so no later native call
 					// overwrites it.
-					Logging.Log("Dropping event row '{0}' because LoadLocation failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadLocation failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadIsAllDay())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadIsAllDay failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadIsAllDay failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadIsBusy())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadIsBusy failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadIsBusy failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadStartAndEndTime())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadStartAndEndTime failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadStartAndEndTime failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadRecurrence())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadRecurrence failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadRecurrence failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadReminders())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadReminders failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadReminders failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadAttendees())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadAttendees failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadAttendees failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else if (!LoadBody())
 				{
-					Logging.Log("Dropping event row '{0}' because LoadBody failed: {1}", title, NativeMethods.GetLastError());
+					SMLogging.Log("Dropping event row '{0}' because LoadBody failed: {1}", title, SMNativeUtilities.GetLastError());
 					result = false;
 				}
 				else
@@ -134,7 +133,7 @@ namespace GalteLor
 			}
 			catch (Exception ex)
 			{
-				Logging.Log("Exception adding event row: {0}", ex.Message);
+				SMLogging.Log("Exception adding event row: {0}", ex.Message);
 				return false;
 			}
 		}
