@@ -25,6 +25,8 @@ namespace Tests
         /// <summary>
         /// The resolved entries ('=' lines) that avahi-browse -rtp lists for type and name, asked
         /// again until they show what is expected: the daemon's cache takes a moment to follow.
+        /// Now and then avahi-browse -t never ends (seen while a service of the type was going
+        /// away), so each try is cut off after 10 seconds by timeout(1).
         /// </summary>
         internal static string[] Browse(string type, string name, Func<string[], bool> expected)
         {
@@ -32,7 +34,7 @@ namespace Tests
             for (int attempt = 0; attempt < 20 && (lines == null || !expected(lines)); attempt++)
             {
                 if (lines != null) Thread.Sleep(500);
-                ProcessStartInfo info = new ProcessStartInfo("avahi-browse", "-rtp " + type)
+                ProcessStartInfo info = new ProcessStartInfo("timeout", "10 avahi-browse -rtp " + type)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true
